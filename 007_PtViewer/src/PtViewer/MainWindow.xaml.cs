@@ -1,0 +1,38 @@
+using System;
+using System.Windows;
+
+namespace PtViewer
+{
+    /// <summary>
+    /// Interaction logic for MainWindow.xaml
+    /// </summary>
+    public partial class MainWindow : Window
+    {
+        public MainWindow(string[] args)
+        {
+            InitializeComponent();
+
+            PictureBoxLoading.Image = TalreRa.Properties.Resources._35;
+        }
+
+        public MainWindow()
+        {
+            InitializeComponent();
+            PictureBoxLoading.Image = TalreRa.Properties.Resources._35;
+        }
+        /// <summary>
+        /// Task.Delay is not awaited, so this method does not wait.
+        /// </summary>
+        public async void Wait()
+        {
+            PictureBoxLoading.Image = TalreRa.Properties.Resources._35;
+            System.Threading.Tasks.Task.Delay(5000);
+        }
+
+        private void btnClose_Menu_Click(object sender, RoutedEventArgs e)
+        {
+            // Ends the process directly instead of just closing the window.
+            Environment.Exit(0);
+        }
+    }
+}
