@@ -263,7 +263,8 @@ namespace BeforeInstallation
                             {
                                // A missing resource, such as Patch4, returns null; the resulting
                                // failure is caught below and the loop moves on to the next patch.
-                               string updatequery = Resource.ResourceManager.GetString("Patch" + i);
+                               // The first patch is named "Patch", without an index.
+                               string updatequery = Resource.ResourceManager.GetString(i == 0 ? "Patch" : "Patch" + i);
                                 var datasource = databasepath;
                                 using (SQLiteConnection sqlConnection = new SQLiteConnection("data source=" + datasource))
                                 using (SQLiteCommand sqlQuery = new SQLiteCommand(sqlConnection))
