@@ -1,6 +1,6 @@
-using IDGARD.Services.Enums;
+using DRABEVEX.Services.Enums;
 using RALNONIA.Interfaces;
-using PT_Shared;
+using PT_Installer_Shared;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
@@ -65,9 +65,9 @@ namespace RALNONIA
 				_fullpathDatabase = fullpathDatabase;
 
 				var migrator = new DatabaseMigrator(_log, _fullpathDatabase, new SQLiteSchemaService(), DatabaseMigratorDataFactory.Data);
-				if (migrator.Initialized == DatabaseMigrator.DatabaseMigratorState.Pending)
+				if (migrator.Initialized == DatabaseMigrator.DatabaseMigratorState.NotExecuted)
 					migrator.Initialize(this);
-				if (migrator.Migrated == DatabaseMigrator.DatabaseMigratorState.Pending)
+				if (migrator.Migrated == DatabaseMigrator.DatabaseMigratorState.NotExecuted)
 					migrator.Migrate(this);
 
 				// Collects migrator errors as "item1: item2 -> item3" lines for the log; "No
@@ -122,7 +122,7 @@ namespace RALNONIA
 		/// </summary>
 		public static MyDBContext DbContextFactory()
 		{
-			Action<string> log = new Action<string>(msg => { PT_Logger.Log(msg, "Database"); });
+			Action<string> log = new Action<string>(msg => { PT_Installer_Logger.Log(msg, "Database"); });
 			if (!string.IsNullOrEmpty(SqliteConnection.CurrentFullpathDatabaseEnforced))
 				return new MyDBContext(SqliteConnection.CurrentFullpathDatabaseEnforced, log);
 			return new MyDBContext(MyDBContext.DefaultFullpathDatabase, log);
@@ -1093,6 +1093,7 @@ namespace RALNONIA
 			}
 			[Key]
 			public string rid { get; set; }
+			[Column("drabevex_id")]
 			public string idgard_id { get; set; }
 			public string jsession_id { get; set; }
 			public string client_token { get; set; }

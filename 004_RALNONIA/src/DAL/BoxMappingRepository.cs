@@ -7,7 +7,6 @@ using System.Data.Entity.Infrastructure;
 using RALNONIA.DAL.Interfaces;
 using static RALNONIA.SqliteConnection;
 
-using DRABEVEX.Services;
 using System.Data.Common;
 
 namespace RALNONIA.DAL

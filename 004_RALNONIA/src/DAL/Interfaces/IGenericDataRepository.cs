@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
 
-using DRABEVEX.Services;
 
 namespace RALNONIA.DAL.Interfaces
 {
