@@ -1,0 +1,334 @@
+using System;
+using System.Data.SQLite;
+using System.IO;
+using System.Linq;
+using RALNONIA;
+using Xunit;
+
+namespace PT.Tests
+{
+    public class DatabaseTests : TestEnvironment
+    {
+        readonly string database;
+
+        public DatabaseTests()
+        {
+            database = Path.Combine(Scratch, "Idgard.sqlite");
+            SqliteConnection.CurrentFullpathDatabaseEnforced = database;
+        }
+
+        public override void Dispose()
+        {
+            SqliteConnection.CurrentFullpathDatabaseEnforced = null;
+            SQLiteConnection.ClearAllPools();
+            base.Dispose();
+        }
+
+        /// <summary>A database as an older release left it: the create statements of that entry and, for a numbered one, its DB_Schema row.</summary>
+        void MakeDatabaseOf(DatabaseMigratorData version)
+        {
+            MakeDatabase(database, (version.DetectionString == null ? string.Join(";", version.InitializeSqlCommands) : LayoutOf(version.DetectionString)) +
+                (version.DetectionString == null ? ";INSERT INTO DB_Schema (Mode, Schema) VALUES ('Create', " + version.Version + ")" : ""));
+        }
+
+        /// <summary>
+        /// The create statements of a layout given as detection text: one line per column with
+        /// table, column, type, not-null flag, default and primary-key position. A default of one
+        /// double quote is the empty text "", whose quotes the detection leaves out.
+        /// </summary>
+        static string LayoutOf(string detection)
+        {
+            return string.Join(";", detection.Split('\n').Select(l => l.TrimEnd('\r').Split('\t')).GroupBy(c => c[0]).Select(table =>
+                "CREATE TABLE '" + table.Key + "' (" +
+                string.Join(", ", table.Select(c => "'" + c[1] + "' " + c[2] + (c[3] == "1" ? " NOT NULL" : "") + (c[4] == "" ? "" : " DEFAULT " + (c[4] == "\"" ? "\"\"" : c[4])))) +
+                ", PRIMARY KEY(" + string.Join(", ", table.Where(c => c[5] != "0").OrderBy(c => c[5]).Select(c => "'" + c[1] + "'")) + "))"));
+        }
+
+        object Schema() => Query(database, "SELECT group_concat(Schema) FROM (SELECT Schema FROM DB_Schema ORDER BY Schema)");
+
+        [Fact]
+        public void ANewDatabaseGetsTheLatestSchemaAndItsCreateRow()
+        {
+            using (SqliteConnection.DbContextFactory()) { }
+
+            Assert.Equal("1003", Schema());
+            Assert.Equal("Create", Query(database, "SELECT Mode FROM DB_Schema"));
+            Assert.Equal(1L, Query(database, "SELECT count(*) FROM pragma_table_info('UnSynced_Object') WHERE name = 'id'"));
+        }
+
+        [Fact]
+        public void ADatabaseAt1001MigratesStepByStepTo1003()
+        {
+            MakeDatabaseOf(DatabaseMigratorDataFactory.Get_1001());
+            MakeDatabase(database, "INSERT INTO UnSynced_Object (dirpath) VALUES ('/a')");
+
+            using (SqliteConnection.DbContextFactory()) { }
+            using (SqliteConnection.DbContextFactory()) { }
+
+            Assert.Equal("1001,1002,1003", Schema());
+            Assert.Equal("Migrate", Query(database, "SELECT Mode FROM DB_Schema WHERE Schema = 1003"));
+            Assert.Equal(1L, Query(database, "SELECT count(*) FROM pragma_table_info('Syncing_Info') WHERE name = 'id'"));
+            Assert.Equal(0L, Query(database, "SELECT count(*) FROM UnSynced_Object"));
+            var log = ReadSetupLog();
+            Assert.Contains("DatabaseMigrator execute migration to: 1002", log);
+            Assert.Contains("DatabaseMigrator execute migration to: 1003", log);
+        }
+
+        [Theory]
+        [InlineData("v5_5_9")]
+        [InlineData("1000")]
+        public void TheTextToBoolStepNeedsDropColumnWhichThisSQLiteLacks(string version)
+        {
+            // The oldest layout has no DB_Schema and is found by its detection text; both it and
+            // 1000 reach 1000, then the 1001 step stops at DROP COLUMN (SQLite 3.35 and later,
+            // while the SQLite.Interop.dll of System.Data.SQLite.Core 1.0.111 is 3.28): the step
+            // rolls back, and the failure lands in the log.
+            MakeDatabaseOf(DatabaseMigratorDataFactory.Data.Single(d => d.Version == version));
+            MakeDatabase(database, "INSERT INTO App_Settings (id, caching) VALUES (1, 'False')");
+
+            using (SqliteConnection.DbContextFactory()) { }
+
+            Assert.Equal("1000", Schema());
+            Assert.Equal("False", Query(database, "SELECT caching || '' FROM App_Settings"));
+            Assert.Contains("Error in DatabaseMigrator Initialize! \t * Migrated: ", ReadSetupLog());
+            Assert.Contains("near \"DROP\"", ReadSetupLog());
+        }
+
+        [Fact]
+        public void AFailedMigrationLandsInErrorsAndTheDatabaseKeepsItsVersion()
+        {
+            MakeDatabaseOf(DatabaseMigratorDataFactory.Get_1002());
+            MakeDatabase(database, "DROP TABLE UnSynced_Object");
+
+            using (var context = SqliteConnection.DbContextFactory())
+            {
+                var migrator = new DatabaseMigrator(_ => { }, database, new SQLiteSchemaService(), DatabaseMigratorDataFactory.Data);
+                migrator.Migrate(context);
+
+                Assert.Equal(DatabaseMigrator.DatabaseMigratorState.Failed, migrator.Migrated);
+                Assert.Contains("no such table: UnSynced_Object", migrator.Errors.Single().Item3);
+            }
+            Assert.Equal("1002", Schema());
+            Assert.Contains("Error in DatabaseMigrator", ReadSetupLog());
+        }
+
+        [Fact]
+        public void SettingsAreCreatedWithTheirDefaultsOnFirstReadAndWrittenBack()
+        {
+            var settings = SqliteConnection.AppSetting;
+            Assert.Equal("Items", settings.default_view);
+            Assert.Equal(7, settings.recovery_days);
+            Assert.True(settings.overlay_enabled);
+            settings.recovery_days = 30;
+            SqliteConnection.AppSetting = settings;
+            Assert.Equal(30, SqliteConnection.AppSetting.recovery_days);
+            Assert.Equal(1L, Query(database, "SELECT count(*) FROM App_Settings"));
+
+            var proxy = SqliteConnection.ProxySettings;
+            Assert.True(proxy.no_proxy);
+            Assert.Equal(proxy.created, proxy.updated);
+            proxy.proxy_address = "proxy.local";
+            SqliteConnection.ProxySettings = proxy;
+            var stored = SqliteConnection.ProxySettings;
+            Assert.Equal("proxy.local", stored.proxy_address);
+            Assert.True(stored.updated > stored.created);
+        }
+
+        [Fact]
+        public void UISettingsRoundTripTypedValuesAndClearOnNull()
+        {
+            DRABEVEX.Services.Contracts.IUI_SettingsPersistenceService settings = new RALNONIA.Factories.SettingsPersistenceServiceFactory();
+
+            settings.Set_UI_Settings("MultiUser", true);
+            settings.Set_UI_Settings("Width", 12.5);
+            settings.Set_UI_Settings("Name", "Ann");
+
+            Assert.True(settings.Get_UI_Settings<bool>("MultiUser"));
+            Assert.Equal(12.5, settings.Get_UI_Settings<double>("Width"));
+            Assert.Equal("Ann", settings.Get_UI_Settings<string>("Name"));
+            Assert.Equal("System.Double", settings.Get_UI_SettingsType("Width"));
+            Assert.Equal("\"Ann\"", Query(database, "SELECT Value FROM UI_Settings WHERE Key = 'Name'"));
+
+            settings.Set_UI_Settings<string>("Width", null);
+            Assert.Equal(0.0, settings.Get_UI_Settings<double>("Width"));
+            Assert.Null(settings.Get_UI_SettingsType("Width"));
+            Assert.Equal(0, settings.Get_UI_Settings<int>("Missing"));
+            Assert.Throws<ArgumentNullException>(() => SqliteConnection.Set_UI_Settings(null, 1));
+        }
+
+        static void AddBox(string id, string dirpath, string locked = null, bool isfolder = false, string rid = "ann")
+        {
+            using (var context = SqliteConnection.DbContextFactory())
+            {
+                var box = context.Boxes.Create();
+                box.ID = id;
+                box.bid = "box-1";
+                box.rid = rid;
+                box.name = id;
+                box.dirpath = dirpath;
+                box.isfolder = isfolder;
+                box.locked = locked;
+                box.localtime = DateTime.Now;
+                context.Boxes.Add(box);
+                context.SaveChanges();
+            }
+        }
+
+        static string[] BoxPaths() => new RALNONIA.DAL.GenericDataRepository<SqliteConnection.Box_Info>().GetAll().Select(b => b.dirpath).OrderBy(p => p).ToArray();
+
+        [Fact]
+        public void DeleteByPathRemovesThePathAndWhatLiesBelowIt()
+        {
+            AddBox("1", @"C:\Rooms\O'Brien");
+            AddBox("2", @"C:\Rooms\O'Brien\plan.txt");
+            AddBox("3", @"C:\Rooms\O'BrienX");
+            AddBox("4", @"C:\Rooms\A_B\x");
+            AddBox("5", @"C:\Rooms\AxB\y");
+
+            SqliteConnection.Delete_BoxInfoByDirPath(@"C:\Rooms\O'Brien");
+            Assert.Equal(new[] { @"C:\Rooms\A_B\x", @"C:\Rooms\AxB\y", @"C:\Rooms\O'BrienX" }, BoxPaths());
+
+            // LIKE treats '_' as a wildcard, so A_B also reaches AxB.
+            SqliteConnection.Delete_BoxInfoByDirPath(@"C:\Rooms\A_B");
+            Assert.Equal(new[] { @"C:\Rooms\O'BrienX" }, BoxPaths());
+        }
+
+        [Fact]
+        public void RenameByPathMovesOnlyWhatLiesBelowThePath()
+        {
+            AddBox("1", @"C:\Rooms\O'Brien");
+            AddBox("2", @"C:\Rooms\O'Brien\plan.txt");
+
+            SqliteConnection.Rename_BoxInfoByDirPath(@"C:\Rooms\O'Brien", @"C:\Rooms\New");
+
+            Assert.Equal(new[] { @"C:\Rooms\New\plan.txt", @"C:\Rooms\O'Brien" }, BoxPaths());
+        }
+
+        static void AddMapping(bool parent)
+        {
+            using (var context = SqliteConnection.DbContextFactory())
+            {
+                var mapping = context.BoxMappings.Create();
+                mapping.bid = "box-1";
+                mapping.rid = "ann";
+                mapping.box_name = "Team";
+                mapping.mapped_directory = @"C:\Rooms";
+                mapping.parent = parent;
+                context.BoxMappings.Add(mapping);
+                context.SaveChanges();
+            }
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void UpdateBoxNameRenamesTheRoomAndMovesItsRows(bool parent)
+        {
+            // A parent mapping keeps the room as a folder of its own, so its files move with it. (The
+            // files of a non-parent mapping move to C:\Rooms\ only where Path.Combine joins with '\'.)
+            var file = (parent ? Path.Combine(@"C:\Rooms", "Team2") : Path.Combine(@"C:\Rooms", "Team")) + @"\plan.txt";
+            AddMapping(parent);
+            AddBox("1", Path.Combine(@"C:\Rooms", "Team"));
+            AddBox("2", Path.Combine(@"C:\Rooms", "Team") + @"\plan.txt");
+
+            var mapping = SqliteConnection.Update_BoxNameInfo("box-1", "Team2", "ann");
+
+            Assert.Equal("Team2", mapping.box_name);
+            Assert.Equal("Team2", SqliteConnection.Get_BoxMapping("ann", "box-1").box_name);
+            Assert.Contains(file, BoxPaths());
+            Assert.Contains(Path.Combine(@"C:\Rooms", "Team2"), BoxPaths());
+            Assert.Null(SqliteConnection.Update_BoxNameInfo("box-1", "Team2", "ann"));
+        }
+
+        [Fact]
+        public void MappedFolderOfABoxIsNullWithoutAMapping()
+        {
+            AddMapping(true);
+
+            Assert.Equal(@"C:\Rooms", new RALNONIA.DAL.BoxMappingRepository().GetMappedFolderForBox("box-1"));
+            Assert.Null(new RALNONIA.DAL.BoxMappingRepository().GetMappedFolderForBox("box-2"));
+        }
+
+        [Fact]
+        public void StateQueriesAnswerFromTheirTables()
+        {
+            var folder = Path.Combine(Scratch, "Room");
+            Directory.CreateDirectory(folder);
+            var file = Path.Combine(folder, "plan.txt");
+            File.WriteAllText(file, "x");
+            AddBox("1", folder, isfolder: true);
+            AddBox("2", file, locked: "1");
+            AddBox("3", file + ".member", locked: "2");
+            SqliteConnection.Add_BlockedList("4", "1", "box-1", "blocked.txt", file + ".blocked", false);
+
+            Assert.True(SqliteConnection.IsDirectorySynced(folder));
+            // A file counts as synced only while its local time is the file's last write time.
+            Assert.False(SqliteConnection.IsDirectorySynced(file));
+            Assert.True(SqliteConnection.IsFileLockedByOwner(file));
+            Assert.False(SqliteConnection.IsFileLockedByMember(file));
+            Assert.True(SqliteConnection.IsFileLockedByMember(file + ".member"));
+            Assert.False(SqliteConnection.IsFileLockedByOwner(folder));
+            Assert.True(SqliteConnection.IsFileBlocked(file + ".blocked"));
+            Assert.False(SqliteConnection.IsFileBlocked(file));
+            Assert.Equal(new[] { "4" }, SqliteConnection.Get_BlockedList_IDs());
+        }
+
+        [Fact]
+        public void SyncingPathsAreStoredWithDoubledQuotes()
+        {
+            SqliteConnection.Insert_Syncing_InfoByDirPath(new[] { @"C:\Rooms\O'Brien.txt", @"C:\Rooms\plain.txt" });
+
+            Assert.Equal(@"C:\Rooms\O''Brien.txt", Query(database, "SELECT dirpath FROM Syncing_Info WHERE dirpath LIKE '%Brien%'"));
+            Assert.False(SqliteConnection.IsFileSyncing(@"C:\Rooms\O'Brien.txt"));
+            Assert.True(SqliteConnection.IsFileSyncing(@"C:\Rooms\plain.txt"));
+
+            SqliteConnection.Delete_Syncing_InfoByDirPath(new[] { @"C:\Rooms\O'Brien.txt" });
+            Assert.Equal(1L, Query(database, "SELECT count(*) FROM Syncing_Info"));
+            SqliteConnection.Delete_Syncing_InfoByDirPath(@"C:\Rooms");
+            Assert.Equal(0L, Query(database, "SELECT count(*) FROM Syncing_Info"));
+        }
+
+        [Fact]
+        public void UsersAreWrittenAsOneRowAndDeletedByName()
+        {
+            SqliteConnection.Insert_UserInfo("bob", "Bob", "u-2", "js", "token", "desktop", "user");
+            SqliteConnection.Insert_UserInfo("bob", "Bob", "u-2", "js", "token2", "desktop", "user");
+
+            Assert.Equal("Bob", SqliteConnection.Get_UserInfo_NickName());
+            Assert.Equal("u-2", Query(database, "SELECT drabevex_id FROM User_Info"));
+            Assert.Equal(1L, Query(database, "SELECT count(*) FROM User_Info"));
+
+            SqliteConnection.Delete_Users_ByName("BOB", keepUsername: true);
+            Assert.Equal("BOB", Query(database, "SELECT rid FROM User_Info WHERE drabevex_id IS NULL"));
+            SqliteConnection.Delete_Users_ByName("bob", keepUsername: false);
+            Assert.Equal(string.Empty, SqliteConnection.Get_UserInfo_NickName());
+        }
+
+        [Fact]
+        public void InsertRecordKeepsCreatedAndMovesUpdatedOn()
+        {
+            using (var context = SqliteConnection.DbContextFactory())
+            {
+                var box = context.Boxes.Create();
+                box.ID = "1";
+                box.bid = "box-1";
+                box.rid = "ann";
+                box.name = "first";
+                box.dirpath = @"C:\Rooms\a";
+                context.Boxes.InsertRecord(box, b => b.ID == "1");
+                var created = box.created;
+
+                var copy = SqliteOperations.DeepCopy(box);
+                copy.name = "second";
+                System.Threading.Thread.Sleep(20);
+                context.Boxes.InsertRecord(copy, b => b.ID == "1");
+
+                var stored = new RALNONIA.DAL.GenericDataRepository<SqliteConnection.Box_Info>().GetAll().Single();
+                Assert.Equal("second", stored.name);
+                Assert.Equal(created, stored.created);
+                Assert.True(stored.updated > created);
+                Assert.Equal("first", box.name);
+            }
+        }
+    }
+}
