@@ -1,4 +1,4 @@
-using PT_Shared;
+using PT_Installer_Shared;
 using SharpShell.SharpIconOverlayHandler;
 using SharpShell.Interop;
 using System;
@@ -16,7 +16,7 @@ namespace MyIconOverlayHandlersBase
             {
                 // The overlay needs both the registry setting and the installed feature. A failed
                 // read of either hides it.
-                return PT_WinRegistry.IconOverlayEnabled && PT_WinRegistry.MsiFeatureIconOverlay;
+                return PT_Installer_WinRegistry.IconOverlayEnabled && PT_Installer_WinRegistry.MsiFeatureIconOverlay;
             }
             catch 
             {

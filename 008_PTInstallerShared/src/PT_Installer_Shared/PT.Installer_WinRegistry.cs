@@ -188,6 +188,17 @@ namespace PT_Installer_Shared
         public const string regKeyInstalledLocation = "InstallLocation";
         public const string regKeyMsiFeatureIconOverlay = "MsiFeatureIconOverlay";
         public const string regKeyMsiFeatureTalreRa = "MsiFeatureTalreRa";
+        public const string regKeyIconOverlayEnabled = "IconOverlayEnabled";
+
+        /// <summary>
+        /// True when the overlay feature flag that RegisterIconOverlay writes reads "1".
+        /// </summary>
+        public static bool MsiFeatureIconOverlay => (OpenRegKeyForRead(regKeyMsiFeatureIconOverlay)?.Value as string) == "1";
+
+        /// <summary>
+        /// The user's overlay setting in the product registry; on only when it reads "1".
+        /// </summary>
+        public static bool IconOverlayEnabled => (OpenRegKeyForRead(regKeyIconOverlayEnabled)?.Value as string) == "1";
 
         public static string GetVersionFromRegistry()
         {
