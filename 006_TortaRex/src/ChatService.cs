@@ -1,9 +1,6 @@
-using DRABEVEX.Services.Core.Client;
 using DRABEVEX.Services.Core.Configuration;
 using DRABEVEX.Services.Core.Configurations;
 using DRABEVEX.Services.Core.DTO;
-using DRABEVEX.Services.Core.DTO.Json;
-using DRABEVEX.Services.Core.Enums;
 using DRABEVEX.Services.Core.Objects;
 using DRABEVEX.Services.Core.Utilities;
 using System;

@@ -1,9 +1,6 @@
-using DRABEVEX.Services.Core.Client;
 using DRABEVEX.Services.Core.Configuration;
 using DRABEVEX.Services.Core.Configurations;
-using DRABEVEX.Services.Core.NetworkingExtensions;
 using DRABEVEX.Services.Core.Objects;
-using DRABEVEX.Services.Core.Properties;
 using DRABEVEX.Services.Core.Utilities;
 using System;
 using System.Net;
