@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization.Json;
@@ -20,8 +19,6 @@ namespace PT.Tests
     /// </summary>
     public class ChatTests
     {
-        static readonly string ChatServerState = Path.Combine(Path.GetDirectoryName(typeof(ChatTests).Assembly.Location), "..", "..", "..", "..", "artifacts", "chatserver");
-
         readonly UserSession session = new UserSession { DrabeVexID = "ann", JSessionID = "test-session" };
         readonly string box = "box-" + Guid.NewGuid().ToString("N");
         readonly ChatService chat;
@@ -77,19 +74,33 @@ namespace PT.Tests
         }
 
         [Fact]
-        public void GetLastChatsGivesNullWhileTheServerIsDown()
+        public void GetLastChatsGivesNullWhenNoServerAnswers()
         {
-            var pidFile = Path.Combine(ChatServerState, "pid");
-            Process.GetProcessById(int.Parse(File.ReadAllText(pidFile).Trim())).Kill();
-            Thread.Sleep(300);
+            // A program whose settings point at a port where no server runs: its own application
+            // domain with its own .config file, while the shared chat server keeps running.
+            var configFile = Path.GetTempFileName();
+            File.WriteAllText(configFile, File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile).Replace("localhost:8443", "localhost:1"));
+            var setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = configFile };
+            var program = AppDomain.CreateDomain("stopped-server", null, setup);
             try
             {
-                Assert.Null(chat.GetLastChats(box, session, 0).Result);
+                program.DoCallBack(LoadLastChats);
+
+                Assert.Equal("localhost:1", program.GetData("domain"));
+                Assert.Equal(true, program.GetData("isNull"));
             }
             finally
             {
-                Process.Start("bash", Path.Combine(ChatServerState, "..", "..", "stubs", "ChatServer", "start.sh")).WaitForExit();
+                AppDomain.Unload(program);
+                File.Delete(configFile);
             }
+        }
+
+        static void LoadLastChats()
+        {
+            var session = new UserSession { DrabeVexID = "ann" };
+            AppDomain.CurrentDomain.SetData("domain", DRABEVEX.Services.Core.Configurations.ConfigManager.DrabeVexDomain);
+            AppDomain.CurrentDomain.SetData("isNull", new ChatService(session, ProxySettings.Instance).GetLastChats("box-1", session, 0).Result == null);
         }
     }
 }
