@@ -8,7 +8,9 @@ state="$here/../../artifacts/chatserver"
 port="${CHAT_PORT:-8443}"
 mkdir -p "$state"
 if [ ! -f "$state/server.crt" ]; then
-    openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/CN=localhost" \
+    # A subject of its own for each certificate made: Mono's store keeps certificates by subject
+    # hash and would pass over a new one under an old name.
+    openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/CN=localhost/O=PT chat server $(date +%s%N)" \
         -addext "subjectAltName=DNS:localhost,IP:127.0.0.1" \
         -keyout "$state/server.key" -out "$state/server.crt" 2>/dev/null
 fi
