@@ -6,8 +6,7 @@ using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Windows;
 using SELVAVO.Core;
-using PT_Shared;
-using PtViewer.DTO;
+using PT_Installer_Shared;
 
 namespace PtViewer
 {
@@ -25,7 +24,7 @@ namespace PtViewer
 
                 var unEncryptedFileName = Path.GetFileName(path);
 
-                var tempPath = PT_StorageLocation.GetTempPath();
+                var tempPath = PT_Installer_StorageLocation.GetTempPath();
 
                 //Back 
                 try

@@ -15,5 +15,11 @@ namespace DRABEVEX.Services.Core.Configurations
         public static string LogInUrl => ConfigurationManager.AppSettings["LogInUrl"];
 
         public static string UserAgent => ConfigurationManager.AppSettings["UserAgent"];
+
+        /// <summary>The product name shown in window titles.</summary>
+        public static string AppTitle => ConfigurationManager.AppSettings["AppTitle"];
+
+        /// <summary>The product colour, as a brush text such as "#0A5FA5".</summary>
+        public static string AppColor => ConfigurationManager.AppSettings["AppColor"];
     }
 }

@@ -6,8 +6,8 @@ using System.Text;
 using System.Threading.Tasks;
 using TalreRa.Core;
 using Newtonsoft.Json;
-using PT_Shared;
-using PtViewer.DTO;
+using PT_Installer_Shared;
+using DRABEVEX.Services;
 using static RALNONIA.SqliteConnection;
 using static PtViewer.App;
 
@@ -168,7 +168,9 @@ namespace SELVAVO.Core
                 if (!offlineParameter)
                     offline = await TalreRa.Core.OfflineBoxes.IsBoxOffline(outputfile);
 
-                AES_Encrypt(inputfile, outputfile, offline || offlineParameter);
+                // A file outside an offline box is a secure-box file, written with the same key
+                // (EncryptionKey plus client secret) that DecryptFile reads it back with.
+                AES_Encrypt(inputfile, outputfile, offline || offlineParameter, !(offline || offlineParameter));
             }
             catch (System.Security.Cryptography.CryptographicException cryptoEx)
             {
@@ -316,7 +318,7 @@ namespace SELVAVO.Core
                 // decrypts with that key.
                 EncryptionKey = Environment.UserName + FetchMacId();
 
-                var binPath = PT_StorageLocation.GetBinPath();
+                var binPath = PT_Installer_StorageLocation.GetBinPath();
 
                 if (File.Exists(binPath + filename))
                 {
