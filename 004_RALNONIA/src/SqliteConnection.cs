@@ -759,7 +759,7 @@ namespace RALNONIA
 			}
 		}
 
-		public static void Delete_Users_ByName(string username, bool keepUsername)
+		public static void Delete_Users_ByName(string username, bool keepUsername = false)
 		{
 			if (String.IsNullOrEmpty(username))
 				return;

@@ -1,12 +1,11 @@
-using CredentialManagement;
-using IDGARD.Services;
-using IDGARD.Services.Contracts;
-using IDGARD.Services.Core.Configurations;
-using IDGARD.Services.Core.DTO.Json;
-using IDGARD.Services.Core.Interfaces;
-using IDGARD.Services.Core.Objects;
-using IDGARD.Services.Core.Objects.Enums;
-using IDGARD.Services.Services;
+using DRABEVEX.Services;
+using DRABEVEX.Services.Contracts;
+using DRABEVEX.Services.Core.Configurations;
+using DRABEVEX.Services.Core.DTO.Json;
+using DRABEVEX.Services.Core.Interfaces;
+using DRABEVEX.Services.Core.Objects;
+using DRABEVEX.Services.Core.Objects.Enums;
+using DRABEVEX.Services.Services;
 using RALNONIA;
 using RALNONIA.Factories;
 using IDGARDILOGIN;
@@ -24,7 +23,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Navigation;
-using PT_Shared;
+using PT_Installer_Shared;
 using System.Windows.Controls;
 
 namespace IDGARDLOGIN
@@ -63,12 +62,12 @@ namespace IDGARDLOGIN
             SetClientURL();
             // The splash shows only for App.isSpecialUser when no session exists yet and the
             // window was not opened from sign-out.
-            if (App.isSpecialUser && IdgardService.userSession == null && !isFromSignOut)
+            if (App.isSpecialUser && DrabevexService.userSession == null && !isFromSignOut)
             {
                 SplashScreen splash = new SplashScreen();
                 splash.ShowDialog();
             }
-            txtVersion.ToolTip = PT_Utilities.GetAssemblyInformationalVersion(typeof(LoginPage).Assembly);
+            txtVersion.ToolTip = PT_Installer_Helper.GetAssemblyInformationalVersion(typeof(LoginPage).Assembly);
         }
         /// <summary>
         /// Setting URl is configure into xml file
@@ -147,10 +146,10 @@ namespace IDGARDLOGIN
         {
             try
             {
-               loginservice = IdgardServiceFactory.GetLoginService();
+               loginservice = DrabevexServiceFactory.GetLoginService();
                 // An existing session means this window is not needed, so it is hidden rather than
                 // closed.
-                if (IdgardService.userSession != null)
+                if (DrabevexService.userSession != null)
                 {
                     Hide();
                     return;
@@ -297,7 +296,7 @@ namespace IDGARDLOGIN
                         // An exception here is only logged. In that case _loginresult keeps
                         // whatever value it held before this call.
                         _loginresult = loginservice.Login(_username, _password, Platform.WindowsDesktop, version, GenerateClientToken(), verifyToken ?? null);
-                        IdgardService.ClientSecret = loginservice.GetUserSecret();
+                        DrabevexService.ClientSecret = loginservice.GetUserSecret();
 
                     }
                     catch (Exception exp)
@@ -325,12 +324,12 @@ namespace IDGARDLOGIN
                                 LoggerIdgardLogin.Log("Login information saved to database");
 
                                 // This must run before the checks below, because they read
-                                // IdgardService.userSession, which this method assigns.
+                                // DrabevexService.userSession, which this method assigns.
                                 await LoginSuccessfullyOperation();
                                 
-                                if (!StorageUtilities.GetDoNoShowSetting(IdgardService.userSession.Username) &&
-                                    !new LocalBackupConfig(IdgardService.userSession.Username).BackupExists &&
-                                    new LocalBackup(IdgardService.boxService, new LocalBackupConfig(IdgardService.userSession.Username)).ShouldBackup)
+                                if (!StorageUtilities.GetDoNoShowSetting(DrabevexService.userSession.Username) &&
+                                    !new LocalBackupConfig(DrabevexService.userSession.Username).BackupExists &&
+                                    new LocalBackup(DrabevexService.boxService, new LocalBackupConfig(DrabevexService.userSession.Username)).ShouldBackup)
                                 {
                                     new View.LocalBackupWindow(false).ShowDialog();
                                 }
@@ -339,8 +338,8 @@ namespace IDGARDLOGIN
                                 // stays open instead of hiding.
                                 if (UserTypeInfo.userType != "ADMIN" && UserTypeInfo.userType != "EMPLOYEE" && !App.allowGuests)
                                 {
-                                    loginservice.Logout(IdgardService.userSession);
-                                    IdgardService.userSession = null;
+                                    loginservice.Logout(DrabevexService.userSession);
+                                    DrabevexService.userSession = null;
                                     return;
                                 }
                                 else
@@ -406,15 +405,15 @@ namespace IDGARDLOGIN
 
                     LoggerIdgardLogin.Log("User session created");
 
-                    var boxService = IdgardServiceFactory.GetBoxService(Usersession, ConfigManager.IDGardDomain);
-                    IdgardService.boxService = boxService;
+                    var boxService = DrabevexServiceFactory.GetBoxService(Usersession, ConfigManager.DrabeVexDomain);
+                    DrabevexService.boxService = boxService;
                     var userType = loginservice.GetUserType();
-                    IdgardService.userType = userType;
-                    IdgardService.MaxFileSize = loginservice.GetMaxFileSize();
+                    DrabevexService.userType = userType;
+                    DrabevexService.MaxFileSize = loginservice.GetMaxFileSize();
 
-                    LoggerIdgardLogin.Log($"Your booked max file size is {IdgardService.MaxFileSize} Bytes");
+                    LoggerIdgardLogin.Log($"Your booked max file size is {DrabevexService.MaxFileSize} Bytes");
 
-                    // Returns before anything is persisted, before IdgardService.userSession is
+                    // Returns before anything is persisted, before DrabevexService.userSession is
                     // assigned and before the window closes.
                     if (UserTypeInfo.userType != "ADMIN" && UserTypeInfo.userType != "EMPLOYEE" && !App.allowGuests)
                     {
@@ -465,7 +464,7 @@ namespace IDGARDLOGIN
                 }
                 // This is assigned even if storing above failed, since that inner block only logs
                 // its exceptions.
-                IdgardService.userSession = Usersession;
+                DrabevexService.userSession = Usersession;
                 SystemCommands.CloseWindow(this);
             }
             catch (Exception exp)
@@ -900,7 +899,7 @@ namespace IDGARDLOGIN
                     // The offline session carries only the username, and the isOffline flag marks
                     // it for the rest of the app.
                     Usersession = new UserSession { Username = credentails.Username };
-                    IdgardService.userSession = Usersession;
+                    DrabevexService.userSession = Usersession;
                     LoginProcess.isOffline = true;
                     Hide();
                 }

@@ -1,11 +1,8 @@
 using System;
-using System.Linq;
-using System.Text;
 using System.Windows;
 using DRABEVEX.Services;
 using DRABEVEX.Services.Core.Configurations;
 using RALNONIA;
-using RALNONIA.DAL;
 using SELVAVO.Core;
 using TalreRa;
 using TalreRa.Core;
@@ -35,13 +32,12 @@ namespace PtViewer
                 {
                     var path = e.Args[0];
 
-                    // The main program holds the keys in memory only; this process takes them
-                    // from what it stored: the secret store and rid in App_Settings, the client
-                    // token of the signed-in user in User_Info.
+                    // The main program holds the keys in memory; this process takes them from
+                    // what it stored: the secret store and rid in App_Settings, the client secret
+                    // of a stored session in the UI settings.
                     SecretStore = SqliteConnection.AppSetting.ptstore;
                     StorageUtilities.EncryptionKey = StorageUtilities.GenerateIK();
-                    DrabevexService.ClientSecret = Encoding.UTF8.GetBytes(
-                        new GenericDataRepository<SqliteConnection.User_Info>().GetAll().FirstOrDefault()?.client_token ?? string.Empty);
+                    DrabevexService.ClientSecret = SqliteConnection.Get_UI_Settings<byte[]>(DrabevexService.ClientSecretSetting);
 
                     new MainWindow(e.Args).Show();
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 
 namespace PT_Installer_Shared
 {
@@ -48,6 +49,16 @@ namespace PT_Installer_Shared
                     process.Kill();
                 }
             }
+        }
+
+        /// <summary>
+        /// The informational version of the assembly (its AssemblyInformationalVersion, else its
+        /// version number).
+        /// </summary>
+        public static string GetAssemblyInformationalVersion(Assembly assembly)
+        {
+            return assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
+                ?? assembly.GetName().Version.ToString();
         }
 
         /// <summary>

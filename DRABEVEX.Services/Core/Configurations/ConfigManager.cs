@@ -16,6 +16,9 @@ namespace DRABEVEX.Services.Core.Configurations
 
         public static string UserAgent => ConfigurationManager.AppSettings["UserAgent"];
 
+        /// <summary>The service stage the program talks to ("test", "qual", "prod", ...).</summary>
+        public static string Domain => ConfigurationManager.AppSettings["Domain"];
+
         /// <summary>The product name shown in window titles.</summary>
         public static string AppTitle => ConfigurationManager.AppSettings["AppTitle"];
 

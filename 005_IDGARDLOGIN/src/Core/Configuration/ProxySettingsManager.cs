@@ -1,4 +1,4 @@
-using IDGARD.Services.Core.Configuration;
+using DRABEVEX.Services.Core.Configuration;
 using System;
 
 namespace IDGARDLOGIN.Core.Configuration
