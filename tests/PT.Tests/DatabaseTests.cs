@@ -13,15 +13,7 @@ namespace PT.Tests
 
         public DatabaseTests()
         {
-            database = Path.Combine(Scratch, "Idgard.sqlite");
-            SqliteConnection.CurrentFullpathDatabaseEnforced = database;
-        }
-
-        public override void Dispose()
-        {
-            SqliteConnection.CurrentFullpathDatabaseEnforced = null;
-            SQLiteConnection.ClearAllPools();
-            base.Dispose();
+            database = SqliteConnection.CurrentFullpathDatabaseEnforced;
         }
 
         /// <summary>A database as an older release left it: the create statements of that entry and, for a numbered one, its DB_Schema row.</summary>
@@ -156,24 +148,6 @@ namespace PT.Tests
             Assert.Throws<ArgumentNullException>(() => SqliteConnection.Set_UI_Settings(null, 1));
         }
 
-        static void AddBox(string id, string dirpath, string locked = null, bool isfolder = false, string rid = "ann")
-        {
-            using (var context = SqliteConnection.DbContextFactory())
-            {
-                var box = context.Boxes.Create();
-                box.ID = id;
-                box.bid = "box-1";
-                box.rid = rid;
-                box.name = id;
-                box.dirpath = dirpath;
-                box.isfolder = isfolder;
-                box.locked = locked;
-                box.localtime = DateTime.Now;
-                context.Boxes.Add(box);
-                context.SaveChanges();
-            }
-        }
-
         static string[] BoxPaths() => new RALNONIA.DAL.GenericDataRepository<SqliteConnection.Box_Info>().GetAll().Select(b => b.dirpath).OrderBy(p => p).ToArray();
 
         [Fact]
@@ -204,21 +178,6 @@ namespace PT.Tests
             Assert.Equal(new[] { @"C:\Rooms\New\plan.txt", @"C:\Rooms\O'Brien" }, BoxPaths());
         }
 
-        static void AddMapping(bool parent)
-        {
-            using (var context = SqliteConnection.DbContextFactory())
-            {
-                var mapping = context.BoxMappings.Create();
-                mapping.bid = "box-1";
-                mapping.rid = "ann";
-                mapping.box_name = "Team";
-                mapping.mapped_directory = @"C:\Rooms";
-                mapping.parent = parent;
-                context.BoxMappings.Add(mapping);
-                context.SaveChanges();
-            }
-        }
-
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
@@ -227,7 +186,7 @@ namespace PT.Tests
             // A parent mapping keeps the room as a folder of its own, so its files move with it. (The
             // files of a non-parent mapping move to C:\Rooms\ only where Path.Combine joins with '\'.)
             var file = (parent ? Path.Combine(@"C:\Rooms", "Team2") : Path.Combine(@"C:\Rooms", "Team")) + @"\plan.txt";
-            AddMapping(parent);
+            AddMapping("box-1", "Team", parent);
             AddBox("1", Path.Combine(@"C:\Rooms", "Team"));
             AddBox("2", Path.Combine(@"C:\Rooms", "Team") + @"\plan.txt");
 
@@ -243,7 +202,7 @@ namespace PT.Tests
         [Fact]
         public void MappedFolderOfABoxIsNullWithoutAMapping()
         {
-            AddMapping(true);
+            AddMapping("box-1", "Team", true);
 
             Assert.Equal(@"C:\Rooms", new RALNONIA.DAL.BoxMappingRepository().GetMappedFolderForBox("box-1"));
             Assert.Null(new RALNONIA.DAL.BoxMappingRepository().GetMappedFolderForBox("box-2"));

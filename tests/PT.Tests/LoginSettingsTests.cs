@@ -11,18 +11,6 @@ namespace PT.Tests
     /// <summary>The login program's settings helpers, on a database in a temporary folder.</summary>
     public class LoginSettingsTests : TestEnvironment
     {
-        public LoginSettingsTests()
-        {
-            SqliteConnection.CurrentFullpathDatabaseEnforced = Path.Combine(Scratch, "Idgard.sqlite");
-        }
-
-        public override void Dispose()
-        {
-            SqliteConnection.CurrentFullpathDatabaseEnforced = null;
-            System.Data.SQLite.SQLiteConnection.ClearAllPools();
-            base.Dispose();
-        }
-
         [Fact]
         public void ProxySettingsManager_GivesNoProxyAsNullAndCopiesEverythingElse()
         {

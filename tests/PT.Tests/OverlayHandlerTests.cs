@@ -16,7 +16,6 @@ namespace PT.Tests
 
         public OverlayHandlerTests()
         {
-            SqliteConnection.CurrentFullpathDatabaseEnforced = Path.Combine(Scratch, "Idgard.sqlite");
             room = Path.Combine(Scratch, "Room");
             Directory.CreateDirectory(room);
             SetFlags("1", "1");
@@ -24,8 +23,6 @@ namespace PT.Tests
 
         public override void Dispose()
         {
-            SqliteConnection.CurrentFullpathDatabaseEnforced = null;
-            System.Data.SQLite.SQLiteConnection.ClearAllPools();
             Registry.LocalMachine.DeleteSubKeyTree(@"Software\SharpShell", false);
             base.Dispose();
         }
@@ -40,24 +37,6 @@ namespace PT.Tests
         static bool Shows(MyIconOverlayHandlerBase handler, string path)
         {
             return ((IShellIconOverlayIdentifier)handler).IsMemberOf(path, FILE_ATTRIBUTE.FILE_ATTRIBUTE_NORMAL) == 0;
-        }
-
-        void AddBox(string dirpath, string locked, bool isfolder = false)
-        {
-            using (var context = SqliteConnection.DbContextFactory())
-            {
-                var box = context.Boxes.Create();
-                box.ID = dirpath;
-                box.bid = "box-1";
-                box.rid = "ann";
-                box.name = Path.GetFileName(dirpath);
-                box.dirpath = dirpath;
-                box.isfolder = isfolder;
-                box.locked = locked;
-                box.localtime = isfolder ? DateTime.Now : File.GetLastWriteTime(dirpath);
-                context.Boxes.Add(box);
-                context.SaveChanges();
-            }
         }
 
         string File_(string name)
@@ -90,8 +69,8 @@ namespace PT.Tests
         {
             var byMember = File_("member.txt");
             var byOwner = File_("owner.txt");
-            AddBox(byMember, "2");
-            AddBox(byOwner, "1");
+            AddBox(byMember, byMember, "2", localtime: File.GetLastWriteTime(byMember));
+            AddBox(byOwner, byOwner, "1", localtime: File.GetLastWriteTime(byOwner));
 
             Assert.True(Shows(new SecureBoxNotOwnerLocked(), byMember));
             Assert.False(Shows(new SecureBoxNotOwnerLocked(), byOwner));
@@ -103,8 +82,8 @@ namespace PT.Tests
         public void OwnerSynced_ShowsOnASyncedFolderOrUnchangedFile()
         {
             var file = File_("plan.txt");
-            AddBox(room, null, isfolder: true);
-            AddBox(file, null);
+            AddBox(room, room, isfolder: true);
+            AddBox(file, file, localtime: File.GetLastWriteTime(file));
 
             Assert.True(Shows(new SecureBoxOwnerSynced(), room));
             Assert.True(Shows(new SecureBoxOwnerSynced(), file));

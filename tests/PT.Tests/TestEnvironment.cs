@@ -4,12 +4,14 @@ using System.IO;
 using System.Text;
 using Microsoft.Win32;
 using PT_Installer_Shared;
+using RALNONIA;
 
 namespace PT.Tests
 {
     /// <summary>
     /// What the tests share: a clean product registry and user data folder before each test, the
-    /// RegAsm stand-in on SystemRoot, scratch folders and small database helpers.
+    /// RegAsm stand-in on SystemRoot, scratch folders, RALNONIA's database in the scratch folder and
+    /// small database helpers.
     /// </summary>
     public abstract class TestEnvironment : IDisposable
     {
@@ -25,6 +27,7 @@ namespace PT.Tests
             Environment.SetEnvironmentVariable("SystemRoot", Path.Combine(RepoRoot, "artifacts", "SystemRoot"));
             ClearMachineState();
             Directory.CreateDirectory(Scratch);
+            SqliteConnection.CurrentFullpathDatabaseEnforced = Path.Combine(Scratch, "Idgard.sqlite");
             PT_Installer_Constants.InstalledVersion = string.Empty;
             PT_Installer_Constants.InstallIconOverlay = true;
             PT_Installer_Constants.SelvaVoLocation = string.Empty;
@@ -35,6 +38,8 @@ namespace PT.Tests
 
         public virtual void Dispose()
         {
+            SqliteConnection.CurrentFullpathDatabaseEnforced = null;
+            SQLiteConnection.ClearAllPools();
             ClearMachineState();
             Directory.Delete(Scratch, true);
         }
@@ -99,6 +104,42 @@ namespace PT.Tests
             {
                 connection.Open();
                 command.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>A Box_Info row of box-1 for user ann.</summary>
+        protected static void AddBox(string id, string dirpath, string locked = null, bool isfolder = false, DateTime? localtime = null)
+        {
+            using (var context = SqliteConnection.DbContextFactory())
+            {
+                var box = context.Boxes.Create();
+                box.ID = id;
+                box.bid = "box-1";
+                box.rid = "ann";
+                box.name = id;
+                box.dirpath = dirpath;
+                box.isfolder = isfolder;
+                box.locked = locked;
+                box.localtime = localtime ?? DateTime.Now;
+                context.Boxes.Add(box);
+                context.SaveChanges();
+            }
+        }
+
+        /// <summary>A Box_Mapping of user ann under C:\Rooms.</summary>
+        protected static void AddMapping(string bid, string boxName, bool parent, bool offline = false)
+        {
+            using (var context = SqliteConnection.DbContextFactory())
+            {
+                var mapping = context.BoxMappings.Create();
+                mapping.bid = bid;
+                mapping.rid = "ann";
+                mapping.box_name = boxName;
+                mapping.mapped_directory = @"C:\Rooms";
+                mapping.parent = parent;
+                mapping.isoffline = offline;
+                context.BoxMappings.Add(mapping);
+                context.SaveChanges();
             }
         }
 

@@ -18,16 +18,8 @@ namespace PT.Tests
     {
         public ViewerTests()
         {
-            SqliteConnection.CurrentFullpathDatabaseEnforced = Path.Combine(Scratch, "Idgard.sqlite");
             StorageUtilities.EncryptionKey = "rid-ann" + "ann" + "secret-store";
             DrabevexService.ClientSecret = Encoding.UTF8.GetBytes("client-token");
-        }
-
-        public override void Dispose()
-        {
-            SqliteConnection.CurrentFullpathDatabaseEnforced = null;
-            System.Data.SQLite.SQLiteConnection.ClearAllPools();
-            base.Dispose();
         }
 
         [Fact]
@@ -79,21 +71,8 @@ namespace PT.Tests
         [Fact]
         public void IsBoxOfflineFollowsTheOfflineMappings()
         {
-            using (var context = SqliteConnection.DbContextFactory())
-            {
-                foreach (var (bid, name, parent, offline) in new[] { ("b1", "Team", true, true), ("b2", "Other", true, false) })
-                {
-                    var mapping = context.BoxMappings.Create();
-                    mapping.bid = bid;
-                    mapping.rid = "ann";
-                    mapping.box_name = name;
-                    mapping.mapped_directory = @"C:\Rooms";
-                    mapping.parent = parent;
-                    mapping.isoffline = offline;
-                    context.BoxMappings.Add(mapping);
-                }
-                context.SaveChanges();
-            }
+            AddMapping("b1", "Team", true, offline: true);
+            AddMapping("b2", "Other", true);
             var team = Path.Combine(@"C:\Rooms", "Team");
 
             Assert.True(OfflineBoxes.IsBoxOffline(team + @"\plan.docx.idgard").Result);

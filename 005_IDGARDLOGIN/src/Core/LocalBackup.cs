@@ -27,6 +27,6 @@ namespace IDGARDLOGIN.Core
         public bool ShouldBackup => new GenericDataRepository<SqliteConnection.Box_Mapping>()
             .GetList(m => string.Equals(m.rid, config.Username, StringComparison.OrdinalIgnoreCase))
             .Select(m => config.GetBoxDefaultLocalFolder(m.box_name))
-            .Any(folder => Directory.Exists(folder) && Directory.EnumerateFileSystemEntries(folder).Any());
+            .Any(folder => Directory.Exists(folder) && !SELVAVO.Core.StorageUtilities.IsDirectoryEmpty(folder));
     }
 }
