@@ -49,6 +49,8 @@ namespace ChatExample
                 Thread.Sleep(100);
             }
             Console.WriteLine("Notifications received: " + notifications);
+            // The notification stream that Login opened stays open and would keep the process alive.
+            Environment.Exit(0);
             return 0;
         }
     }

@@ -69,21 +69,19 @@ namespace PT.Tests
         [Theory]
         [InlineData("v5_5_9")]
         [InlineData("1000")]
-        public void TheTextToBoolStepNeedsDropColumnWhichThisSQLiteLacks(string version)
+        public void AnOlderDatabaseMigratesStepByStepTo1003AndItsTextFlagsBecomeBool(string version)
         {
-            // The oldest layout has no DB_Schema and is found by its detection text; both it and
-            // 1000 reach 1000, then the 1001 step stops at DROP COLUMN (SQLite 3.35 and later,
-            // while the SQLite.Interop.dll of System.Data.SQLite.Core 1.0.111 is 3.28): the step
-            // rolls back, and the failure lands in the log.
+            // The oldest layout has no DB_Schema and is found by its detection text.
             MakeDatabaseOf(DatabaseMigratorDataFactory.Data.Single(d => d.Version == version));
-            MakeDatabase(database, "INSERT INTO App_Settings (id, caching) VALUES (1, 'False')");
+            MakeDatabase(database, "INSERT INTO App_Settings (id, caching, overlay_enabled) VALUES (1, 'False', 'True')");
 
-            using (SqliteConnection.DbContextFactory()) { }
+            var settings = SqliteConnection.AppSetting;
 
-            Assert.Equal("1000", Schema());
-            Assert.Equal("False", Query(database, "SELECT caching || '' FROM App_Settings"));
-            Assert.Contains("Error in DatabaseMigrator Initialize! \t * Migrated: ", ReadSetupLog());
-            Assert.Contains("near \"DROP\"", ReadSetupLog());
+            Assert.Equal("1000,1001,1002,1003", Schema());
+            Assert.Equal("BOOL,BOOL", Query(database, "SELECT group_concat(type) FROM pragma_table_info('App_Settings') WHERE name IN ('caching', 'overlay_enabled')"));
+            Assert.Equal("0,1", Query(database, "SELECT caching || ',' || overlay_enabled FROM App_Settings"));
+            Assert.False(settings.caching);
+            Assert.True(settings.overlay_enabled);
         }
 
         [Fact]
