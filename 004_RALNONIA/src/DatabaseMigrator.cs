@@ -208,10 +208,11 @@ internal class DatabaseMigrator
                     }
                 }
             }
+
+            Migrated = DatabaseMigratorState.Succeeded;
         }
         catch (Exception e)
         {
-            // On success Migrated is never set here, so it stays at NotExecuted.
             Errors.Add(new Tuple<string, Exception, string>("Migrated", e, e.Message));
 
             Migrated = DatabaseMigratorState.Failed;

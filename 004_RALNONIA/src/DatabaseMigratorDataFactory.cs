@@ -479,8 +479,8 @@ User_Info	nickname	TEXT	0		0",
         /// </summary>
         internal static DatabaseMigratorData Get_1000()
         {
-            // ID defaults to 1 and is the primary key, so an insert that leaves ID out can only
-            // add one row. Both timestamps are filled in by SQLite when a row is inserted, one in
+            // ID is an INTEGER primary key, so an insert that leaves ID out gets the next free
+            // number and the table keeps one row per version. Both timestamps are filled in by SQLite when a row is inserted, one in
             // UTC and one in local time, with millisecond precision.
             var tab_dbSchema = @"
             CREATE TABLE IF NOT EXISTS 'DB_Schema' (
@@ -656,14 +656,14 @@ User_Info	nickname	TEXT	0		0",
         }
         /// <summary>
         /// Same rename-and-drop sequence as the BOOL conversion, but for a TEXT column that becomes
-        /// INTEGER. The default only fills rows that the UPDATE leaves NULL.
+        /// INTEGER. Each row keeps its own value; the default only fills rows whose old value is NULL.
         /// </summary>
         private static string ChangeColumnType_TextToInteger(string tableName, string colName, int defaultValue = 0)
         {
             var queryBuilder = new StringBuilder();
             queryBuilder.Append($@"
                 ALTER TABLE {tableName} ADD COLUMN {colName}_int INTEGER DEFAULT {defaultValue};
-                UPDATE {tableName} SET {colName}_int = (SELECT {colName} from {tableName});
+                UPDATE {tableName} SET {colName}_int = {colName} WHERE {colName} IS NOT NULL;
                 ALTER TABLE {tableName} RENAME COLUMN {colName} TO {colName}_old;
                 ALTER TABLE {tableName} RENAME COLUMN {colName}_int TO {colName};
                 ALTER TABLE {tableName} DROP COLUMN {colName}_old;

@@ -167,7 +167,7 @@ namespace RALNONIA
                     sqlliteConnection.Open();
                 }
 
-                DbCommand sqliteCommand = sqlliteConnection.CreateCommand();
+                using DbCommand sqliteCommand = sqlliteConnection.CreateCommand();
                 sqliteCommand.CommandText = @"
                     SELECT 1
                     FROM sqlite_master AS s
@@ -181,7 +181,7 @@ namespace RALNONIA
                 tabNameParam.Value = (object)tabName ?? string.Empty;
                 sqliteCommand.Parameters.Add(tabNameParam);
 
-                DbDataReader sqliteDatareader = sqliteCommand.ExecuteReader();
+                using DbDataReader sqliteDatareader = sqliteCommand.ExecuteReader();
                 // Any row means the table exists; the values are never read.
                 return sqliteDatareader.HasRows;
             }
@@ -189,13 +189,12 @@ namespace RALNONIA
             {
                 // Breaks into an attached debugger, then reports false as if the table were
                 // missing.
-                Debugger.Break();
+                if (Debugger.IsAttached)
+                    Debugger.Break();
                 return false;
             }
             finally
             {
-                // Closing here leaves the reader undisposed; the connection still ends up closed
-                // on return.
                 sqlliteConnection.Close();
             }
         }
@@ -245,7 +244,8 @@ namespace RALNONIA
             }
             catch (Exception)
             {
-                Debugger.Break();
+                if (Debugger.IsAttached)
+                    Debugger.Break();
                 return string.Empty;
             }
             finally
@@ -311,7 +311,8 @@ namespace RALNONIA
             }
             catch (Exception)
             {
-                Debugger.Break();
+                if (Debugger.IsAttached)
+                    Debugger.Break();
                 return string.Empty;
             }
             finally
@@ -381,7 +382,8 @@ namespace RALNONIA
             }
             catch (Exception)
             {
-                Debugger.Break();
+                if (Debugger.IsAttached)
+                    Debugger.Break();
                 return string.Empty;
             }
             finally
@@ -440,7 +442,7 @@ namespace RALNONIA
                                 sqliteDatareader.GetString(2) + colSep +
                                 sqliteDatareader.GetBoolean(3).ToString() + colSep +
                                 (sqliteDatareader.IsDBNull(4) ? str_DB_Null : sqliteDatareader.GetString(4)) + colSep +
-                                sqliteDatareader.GetBoolean(5).ToString() + colSep +
+                                sqliteDatareader.GetInt32(5).ToString() + colSep +
                                 sqliteDatareader.GetString(6)
                             );
                         }
@@ -453,7 +455,8 @@ namespace RALNONIA
             }
             catch (Exception)
             {
-                Debugger.Break();
+                if (Debugger.IsAttached)
+                    Debugger.Break();
                 return string.Empty;
             }
             finally

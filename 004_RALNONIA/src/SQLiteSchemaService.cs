@@ -93,7 +93,8 @@ namespace RALNONIA
             }
             catch
             {
-                Debugger.Break();
+                if (Debugger.IsAttached)
+                    Debugger.Break();
             }
         }
 
@@ -117,8 +118,10 @@ namespace RALNONIA
             }
             catch (Exception)
             {
-                // A failed insert is not reported to the caller.
-                Debugger.Break();
+                // A failed insert is passed on, so the caller does not take the version as recorded.
+                if (Debugger.IsAttached)
+                    Debugger.Break();
+                throw;
             }
         }
 
@@ -151,14 +154,15 @@ namespace RALNONIA
         /// <returns>database schema version, or -1 on error</returns>
         public long GetSchemaVersion(Database sqliteDatabase)
         {
+            var wasOpen = sqliteDatabase.Connection.State == System.Data.ConnectionState.Open;
             try
             {
-                if (sqliteDatabase.Connection.State != System.Data.ConnectionState.Open)
+                if (!wasOpen)
                 {
                     sqliteDatabase.Connection.Open();
                 }
 
-                DbCommand sqliteCommand = sqliteDatabase.Connection.CreateCommand();
+                using DbCommand sqliteCommand = sqliteDatabase.Connection.CreateCommand();
                 // Takes the highest recorded version, so insertion order does not matter.
                 sqliteCommand.CommandText = @"SELECT Max(Schema) FROM DB_Schema";
 
@@ -167,13 +171,15 @@ namespace RALNONIA
             }
             catch (Exception)
             {
-                Debugger.Break();
+                if (Debugger.IsAttached)
+                    Debugger.Break();
                 return -1;
             }
             finally
             {
-                // The connection is closed even if it was open before the call.
-                sqliteDatabase.Connection.Close();
+                // A connection that was open before the call stays open for the caller.
+                if (!wasOpen)
+                    sqliteDatabase.Connection.Close();
             }
         }
         #endregion service helper methods

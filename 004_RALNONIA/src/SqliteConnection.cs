@@ -137,13 +137,15 @@ namespace RALNONIA
 					App_Settings setting = null;
 					try
 					{
-						// A read failure breaks into an attached debugger and then falls through
-						// to creating a new row.
+						// A read failure breaks into an attached debugger and is passed on, so no
+						// new row takes the place of settings that could not be read.
 						setting = context.Settings.FirstOrDefault();
 					}
 					catch (Exception ex)
 					{
-						Debugger.Break();
+						if (Debugger.IsAttached)
+							Debugger.Break();
+						throw;
 					}
 
 					// App_Settings is single-row; when empty, a default row is inserted and
@@ -269,7 +271,7 @@ namespace RALNONIA
 		{
 			using (var context = DbContextFactory())
 			{
-				var item = context.Boxes.FirstOrDefault(x => x.dirpath.Equals(fullpath, StringComparison.OrdinalIgnoreCase));
+				var item = context.Boxes.FirstOrDefault(x => x.dirpath.ToLower() == fullpath.ToLower());
 				if (item == null || item.localtime == null)
 					return false;
 				// Directories count as synced once a row with a local time exists; files also need
@@ -285,7 +287,7 @@ namespace RALNONIA
 		{
 			using (var context = DbContextFactory())
 			{
-				var query = context.SyncingList.Where(x => x.dirpath.Equals(fullpath, StringComparison.OrdinalIgnoreCase));
+				var query = context.SyncingList.Where(x => x.dirpath.ToLower() == fullpath.ToLower());
 				return (query.Count() >= 1) ? true : false;
 			}
 		}
@@ -293,7 +295,7 @@ namespace RALNONIA
 		{
 			using (var context = DbContextFactory())
 			{
-				var query = context.BlockedList.FirstOrDefault(x => x.dirpath.Equals(fullpath, StringComparison.OrdinalIgnoreCase));
+				var query = context.BlockedList.FirstOrDefault(x => x.dirpath.ToLower() == fullpath.ToLower());
 				return query != null;
 			}
 		}
@@ -315,7 +317,7 @@ namespace RALNONIA
 		{
 			using (var context = DbContextFactory())
 			{
-				var item = context.Boxes.FirstOrDefault(x => x.dirpath.Equals(fullpath, StringComparison.OrdinalIgnoreCase));
+				var item = context.Boxes.FirstOrDefault(x => x.dirpath.ToLower() == fullpath.ToLower());
 				if (item == null || item.locked == null)
 					return false;
 				return IsLockedBy(item.locked, fileLockedByType);
@@ -377,6 +379,14 @@ namespace RALNONIA
 				context.Users.Clear();
 				context.SaveChanges();
 			}
+		}
+
+		/// <summary>
+		/// Escapes the LIKE wildcards '%' and '_' with '|', for patterns that end in "escape '|'".
+		/// </summary>
+		private static string EscapeLike(string value)
+		{
+			return value.Replace("|", "||").Replace("%", "|%").Replace("_", "|_");
 		}
 
 		private static Assembly AssemblyResolver(AssemblyName assemblyName)
@@ -471,10 +481,9 @@ namespace RALNONIA
 				{
 					JsonSerializerOptions options = new JsonSerializerOptions { WriteIndented = false, Converters = { new JsonStringEnumConverter() } };
 					Type type = value.GetType();
-					// Type.ToString gives the full name without assembly, so Type.GetType on read
-					// finds only types in the calling assembly or mscorlib unless the resolver
-					// path succeeds.
-					item.NET_Type = type.ToString();
+					// The assembly-qualified name lets Type.GetType on read find types of any
+					// assembly; the resolver there drops a version that no longer matches.
+					item.NET_Type = type.AssemblyQualifiedName;
 					item.Value = JsonSerializer.Serialize((object)value, type, options);
 				}
 
@@ -513,7 +522,7 @@ namespace RALNONIA
 			{
 				var value = context.BoxMappings
 					.Where(x =>
-					x.rid.Equals(rid_username, StringComparison.OrdinalIgnoreCase)
+					x.rid.ToLower() == rid_username.ToLower()
 					).SingleOrDefault(x => x.bid == boxId);
 				return value;
 			}
@@ -526,12 +535,12 @@ namespace RALNONIA
 			{
 				// Exact row first; the path itself has no trailing separator, so the descendant
 				// pattern below would not match it.
-				context.Database.ExecuteSqlCommand("delete from " + tableName + " where dirpath like @dirpath", new SQLiteParameter("@dirpath", dirpath));
+				context.Database.ExecuteSqlCommand("delete from " + tableName + " where dirpath like @dirpath escape '|'", new SQLiteParameter("@dirpath", EscapeLike(dirpath)));
 				// The second delete removes descendants: with dirpath "C:\Rooms\A" it matches
 				// "C:\Rooms\A\x.txt" but not "C:\Rooms\AB", because the separator is appended
-				// before the wildcard. LIKE in SQLite is case-insensitive for ASCII, and '%' or
-				// '_' inside dirpath also act as wildcards.
-				context.Database.ExecuteSqlCommand("delete from " + tableName + " where dirpath like @dirpath || '\\' || '%'", new SQLiteParameter("@dirpath", dirpath));
+				// before the wildcard. LIKE in SQLite is case-insensitive for ASCII; '%' and '_'
+				// inside dirpath are escaped, so they match only themselves.
+				context.Database.ExecuteSqlCommand("delete from " + tableName + " where dirpath like @dirpath || '\\' || '%' escape '|'", new SQLiteParameter("@dirpath", EscapeLike(dirpath)));
 				context.SaveChanges();
 			}
 		}
@@ -542,7 +551,7 @@ namespace RALNONIA
 			{
 				// Marks every row below dirpath; the row for dirpath itself is not matched because
 				// the pattern requires a trailing separator.
-				context.Database.ExecuteSqlCommand("Update " + tableName + " set overlay=1 where dirpath like '" + dirpath.Replace("'", "''") + "\\%'");
+				context.Database.ExecuteSqlCommand("Update " + tableName + " set overlay=1 where dirpath like @dirpath || '\\%' escape '|'", new SQLiteParameter("@dirpath", EscapeLike(dirpath)));
 				context.SaveChanges();
 			}
 		}
@@ -590,10 +599,8 @@ namespace RALNONIA
 			string boxinfotable = GetTableNameOf<Box_Info>();
 			using (var context = SqliteConnection.DbContextFactory())
 			{
-				// When no mapping matches, the fallback yields a freshly created, untracked
-				// mapping whose box_name is empty, so any non-empty new name enters the rename
-				// branch.
-				var mapping = context.BoxMappings.FirstOrDefaultWithFallback(x => x.bid == box_id && x.rid.ToLower().Equals(rid.ToLower()), () => context.BoxMappings.Create());
+				// When no mapping matches, nothing is renamed and null is returned.
+				var mapping = context.BoxMappings.FirstOrDefault(x => x.bid == box_id && x.rid.ToLower().Equals(rid.ToLower()));
 				if (mapping != null && !mapping.box_name.Equals(new_BoxName))
 				{
 					string oldPath = System.IO.Path.Combine(mapping.mapped_directory, mapping.box_name);
@@ -689,8 +696,8 @@ namespace RALNONIA
 			string tableName = GetTableNameOf<Syncing_Info>();
 			using (var context = SqliteConnection.DbContextFactory())
 			{
-				context.Database.ExecuteSqlCommand("delete from " + tableName + " where dirpath like @dirpath", new SQLiteParameter("@dirpath", dirpath));
-				context.Database.ExecuteSqlCommand("delete from " + tableName + " where dirpath like @dirpath || '\\' || '%'", new SQLiteParameter("@dirpath", dirpath));
+				context.Database.ExecuteSqlCommand("delete from " + tableName + " where dirpath like @dirpath escape '|'", new SQLiteParameter("@dirpath", EscapeLike(dirpath)));
+				context.Database.ExecuteSqlCommand("delete from " + tableName + " where dirpath like @dirpath || '\\' || '%' escape '|'", new SQLiteParameter("@dirpath", EscapeLike(dirpath)));
 				context.SaveChanges();
 			}
 		}
@@ -702,10 +709,9 @@ namespace RALNONIA
 				{
 					foreach (var file in files)
 					{
-						// The quote doubling here must mirror Insert_Syncing_InfoByDirPath, which
-						// stores paths with doubled quotes; the two must change together or
-						// lookups stop matching.
-						var query = context.SyncingList.Where(s => s.dirpath == file.Replace("'", "''"));
+						// Paths are stored as given by Insert_Syncing_InfoByDirPath, so they are
+						// matched as given.
+						var query = context.SyncingList.Where(s => s.dirpath == file);
 						context.SyncingList.RemoveRange(query);
 					}
 					// Commit happens before SaveChanges, so the removals are written after the
@@ -724,9 +730,7 @@ namespace RALNONIA
 					foreach (var file in files)
 					{
 						var entity = context.SyncingList.Create();
-						// Stored with doubled single quotes, so a path "a'b" is kept as "a''b";
-						// readers comparing raw paths will not match such rows.
-						entity.dirpath = file.Replace("'", "''");
+						entity.dirpath = file;
 						context.SyncingList.Add(entity);
 					}
 					transaction.Commit();
@@ -753,8 +757,8 @@ namespace RALNONIA
 			string tableName = GetTableNameOf<UnSynced_Object>();
 			using (var context = SqliteConnection.DbContextFactory())
 			{
-				context.Database.ExecuteSqlCommand("delete from " + tableName + " where dirpath like @dirpath", new SQLiteParameter("@dirpath", dirpath));
-				context.Database.ExecuteSqlCommand("delete from " + tableName + " where dirpath like @dirpath || '\\' || '%'", new SQLiteParameter("@dirpath", dirpath));
+				context.Database.ExecuteSqlCommand("delete from " + tableName + " where dirpath like @dirpath escape '|'", new SQLiteParameter("@dirpath", EscapeLike(dirpath)));
+				context.Database.ExecuteSqlCommand("delete from " + tableName + " where dirpath like @dirpath || '\\' || '%' escape '|'", new SQLiteParameter("@dirpath", EscapeLike(dirpath)));
 				context.SaveChanges();
 			}
 		}
@@ -801,6 +805,12 @@ namespace RALNONIA
 				// User_Info is treated as single-row: the first row is overwritten whatever its
 				// rid is.
 				User_Info user = context.Users.FirstOrDefault();
+				// rid is the key, so a first row of another user is replaced by a new row.
+				if (user != null && user.rid != rid)
+				{
+					context.Users.Remove(user);
+					user = null;
+				}
 				if (user == null)
 				{
 					user = context.Users.Create();
@@ -811,8 +821,6 @@ namespace RALNONIA
 					context.Entry((object)user).State = EntityState.Modified;
 				}
 
-				// rid is the key, so changing it on an existing Modified row changes the primary
-				// key of a tracked entity.
 				user.rid = rid;
 				user.nickname = nickname;
 				user.idgard_id = idgard_id;
@@ -832,6 +840,12 @@ namespace RALNONIA
 			using (var context = SqliteConnection.DbContextFactory())
 			{
 				User_Info user = context.Users.FirstOrDefault();
+				// rid is the key, so a first row of another user is replaced by a new row.
+				if (user != null && user.rid != rid)
+				{
+					context.Users.Remove(user);
+					user = null;
+				}
 				if (user == null)
 				{
 					user = context.Users.Create();

@@ -33,6 +33,8 @@ namespace RALNONIA
             {
                 using (MyDBContext dbCtx = DbContextFactory())
                 {
+                    // Deleting the old row and adding the new one commit together or not at all.
+                    using var transaction = dbCtx.Database.BeginTransaction();
                     var compiledExpression = where.Compile();
 
                     // The lookup uses its own context and detaches its result, so dbObj is not
@@ -59,7 +61,8 @@ namespace RALNONIA
                         obj.updated = DateTime.Now;
 
                         // The old row is deleted and saved first, then obj is added, so a row
-                        // sharing the same key is never added while the old one is still present.
+                        // sharing the same key is never added while the old one is still present;
+                        // if the add fails, the transaction is not committed and the old row stays.
                         dbCtx.Entry(dbObj).State = System.Data.Entity.EntityState.Deleted;
                         dbCtx.SaveChanges();
 
@@ -67,6 +70,7 @@ namespace RALNONIA
                     }
 
                     dbCtx.SaveChanges();
+                    transaction.Commit();
                 }
             }
             catch (Exception)
@@ -121,7 +125,11 @@ namespace RALNONIA
                     }
                 }
             }
-            catch { }
+            catch
+            {
+                // A failed lookup is passed on, so it is not taken for a missing record.
+                throw;
+            }
 
             return null;
         }

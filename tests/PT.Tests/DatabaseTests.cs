@@ -73,13 +73,15 @@ namespace PT.Tests
         {
             // The oldest layout has no DB_Schema and is found by its detection text.
             MakeDatabaseOf(DatabaseMigratorDataFactory.Data.Single(d => d.Version == version));
-            MakeDatabase(database, "INSERT INTO App_Settings (id, caching, overlay_enabled) VALUES (1, 'False', 'True')");
+            MakeDatabase(database, "INSERT INTO App_Settings (id, caching, overlay_enabled, recovery_days) VALUES (1, 'False', 'True', '14'), (2, 'True', 'True', NULL)");
 
             var settings = SqliteConnection.AppSetting;
 
             Assert.Equal("1000,1001,1002,1003", Schema());
             Assert.Equal("BOOL,BOOL", Query(database, "SELECT group_concat(type) FROM pragma_table_info('App_Settings') WHERE name IN ('caching', 'overlay_enabled')"));
-            Assert.Equal("0,1", Query(database, "SELECT caching || ',' || overlay_enabled FROM App_Settings"));
+            Assert.Equal("0,1", Query(database, "SELECT caching || ',' || overlay_enabled FROM App_Settings WHERE id = 1"));
+            // Each row keeps its own number, and a row without one gets the default.
+            Assert.Equal("14,7", Query(database, "SELECT group_concat(recovery_days) FROM (SELECT recovery_days FROM App_Settings ORDER BY id)"));
             Assert.False(settings.caching);
             Assert.True(settings.overlay_enabled);
         }
@@ -113,6 +115,10 @@ namespace PT.Tests
             SqliteConnection.AppSetting = settings;
             Assert.Equal(30, SqliteConnection.AppSetting.recovery_days);
             Assert.Equal(1L, Query(database, "SELECT count(*) FROM App_Settings"));
+            // Settings that cannot be read are not replaced by a new default row.
+            MakeDatabase(database, "UPDATE App_Settings SET recovery_days = 'many'");
+            Assert.ThrowsAny<Exception>(() => SqliteConnection.AppSetting);
+            Assert.Equal(1L, Query(database, "SELECT count(*) FROM App_Settings"));
 
             var proxy = SqliteConnection.ProxySettings;
             Assert.True(proxy.no_proxy);
@@ -136,13 +142,16 @@ namespace PT.Tests
             Assert.True(settings.Get_UI_Settings<bool>("MultiUser"));
             Assert.Equal(12.5, settings.Get_UI_Settings<double>("Width"));
             Assert.Equal("Ann", settings.Get_UI_Settings<string>("Name"));
-            Assert.Equal("System.Double", settings.Get_UI_SettingsType("Width"));
+            Assert.Equal(typeof(double).AssemblyQualifiedName, settings.Get_UI_SettingsType("Width"));
             Assert.Equal("\"Ann\"", Query(database, "SELECT Value FROM UI_Settings WHERE Key = 'Name'"));
 
             settings.Set_UI_Settings<string>("Width", null);
             Assert.Equal(0.0, settings.Get_UI_Settings<double>("Width"));
             Assert.Null(settings.Get_UI_SettingsType("Width"));
             Assert.Equal(0, settings.Get_UI_Settings<int>("Missing"));
+            // A value whose type lives in another assembly reads back as that type.
+            settings.Set_UI_Settings("Server", new Uri("https://box.local/"));
+            Assert.Equal(new Uri("https://box.local/"), settings.Get_UI_Settings<Uri>("Server"));
             Assert.Throws<ArgumentNullException>(() => SqliteConnection.Set_UI_Settings(null, 1));
         }
 
@@ -160,9 +169,9 @@ namespace PT.Tests
             SqliteConnection.Delete_BoxInfoByDirPath(@"C:\Rooms\O'Brien");
             Assert.Equal(new[] { @"C:\Rooms\A_B\x", @"C:\Rooms\AxB\y", @"C:\Rooms\O'BrienX" }, BoxPaths());
 
-            // LIKE treats '_' as a wildcard, so A_B also reaches AxB.
+            // '_' in the path matches only itself, so AxB stays.
             SqliteConnection.Delete_BoxInfoByDirPath(@"C:\Rooms\A_B");
-            Assert.Equal(new[] { @"C:\Rooms\O'BrienX" }, BoxPaths());
+            Assert.Equal(new[] { @"C:\Rooms\AxB\y", @"C:\Rooms\O'BrienX" }, BoxPaths());
         }
 
         [Fact]
@@ -195,6 +204,7 @@ namespace PT.Tests
             Assert.Contains(file, BoxPaths());
             Assert.Contains(Path.Combine(@"C:\Rooms", "Team2"), BoxPaths());
             Assert.Null(SqliteConnection.Update_BoxNameInfo("box-1", "Team2", "ann"));
+            Assert.Null(SqliteConnection.Update_BoxNameInfo("box-2", "Other", "ann"));
         }
 
         [Fact]
@@ -227,17 +237,20 @@ namespace PT.Tests
             Assert.False(SqliteConnection.IsFileLockedByOwner(folder));
             Assert.True(SqliteConnection.IsFileBlocked(file + ".blocked"));
             Assert.False(SqliteConnection.IsFileBlocked(file));
+            // Paths are compared without regard to case, as Windows does.
+            Assert.True(SqliteConnection.IsFileLockedByOwner(file.ToUpper()));
+            Assert.True(SqliteConnection.IsFileBlocked(file.ToUpper() + ".BLOCKED"));
             Assert.Equal(new[] { "4" }, SqliteConnection.Get_BlockedList_IDs());
         }
 
         [Fact]
-        public void SyncingPathsAreStoredWithDoubledQuotes()
+        public void SyncingPathsAreStoredAsGiven()
         {
             SqliteConnection.Insert_Syncing_InfoByDirPath(new[] { @"C:\Rooms\O'Brien.txt", @"C:\Rooms\plain.txt" });
 
-            Assert.Equal(@"C:\Rooms\O''Brien.txt", Query(database, "SELECT dirpath FROM Syncing_Info WHERE dirpath LIKE '%Brien%'"));
-            Assert.False(SqliteConnection.IsFileSyncing(@"C:\Rooms\O'Brien.txt"));
-            Assert.True(SqliteConnection.IsFileSyncing(@"C:\Rooms\plain.txt"));
+            Assert.Equal(@"C:\Rooms\O'Brien.txt", Query(database, "SELECT dirpath FROM Syncing_Info WHERE dirpath LIKE '%Brien%'"));
+            Assert.True(SqliteConnection.IsFileSyncing(@"C:\Rooms\O'Brien.txt"));
+            Assert.True(SqliteConnection.IsFileSyncing(@"C:\ROOMS\PLAIN.TXT"));
 
             SqliteConnection.Delete_Syncing_InfoByDirPath(new[] { @"C:\Rooms\O'Brien.txt" });
             Assert.Equal(1L, Query(database, "SELECT count(*) FROM Syncing_Info"));
@@ -254,6 +267,11 @@ namespace PT.Tests
             Assert.Equal("Bob", SqliteConnection.Get_UserInfo_NickName());
             Assert.Equal("u-2", Query(database, "SELECT drabevex_id FROM User_Info"));
             Assert.Equal(1L, Query(database, "SELECT count(*) FROM User_Info"));
+            // Another user takes the place of the stored one.
+            SqliteConnection.Insert_UserInfo("carol", "Carol", "user");
+            Assert.Equal("carol", Query(database, "SELECT group_concat(rid) FROM User_Info"));
+            SqliteConnection.Insert_UserInfo("bob", "Bob", "u-2", "js", "token", "desktop", "user");
+            Assert.Equal("bob", Query(database, "SELECT group_concat(rid) FROM User_Info"));
 
             SqliteConnection.Delete_Users_ByName("BOB", keepUsername: true);
             Assert.Equal("BOB", Query(database, "SELECT rid FROM User_Info WHERE drabevex_id IS NULL"));
@@ -285,6 +303,38 @@ namespace PT.Tests
                 Assert.Equal(created, stored.created);
                 Assert.True(stored.updated > created);
                 Assert.Equal("first", box.name);
+
+                // An update whose new row cannot be stored keeps the old row.
+                var invalid = SqliteOperations.DeepCopy(box);
+                invalid.name = null;
+                Assert.ThrowsAny<Exception>(() => context.Boxes.InsertRecord(invalid, b => b.ID == "1"));
+                Assert.Equal("second", new RALNONIA.DAL.GenericDataRepository<SqliteConnection.Box_Info>().GetAll().Single().name);
+
+                // A lookup that fails is not taken for a new record.
+                var other = SqliteOperations.DeepCopy(box);
+                other.ID = "2";
+                Assert.Throws<NotSupportedException>(() => context.Boxes.InsertRecord(other, b => b.name == Path.GetFileName("second")));
+                Assert.Single(new RALNONIA.DAL.GenericDataRepository<SqliteConnection.Box_Info>().GetAll());
+            }
+        }
+
+        [Fact]
+        public void DatesAreWrittenInTheDatabaseFormatWhateverTheCulture()
+        {
+            var culture = (System.Globalization.CultureInfo)System.Globalization.CultureInfo.InvariantCulture.Clone();
+            culture.DateTimeFormat.TimeSeparator = ".";
+            var before = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            try
+            {
+                var converter = new RALNONIA.Converter.DatabaseDateTimeUTCConverter();
+                var time = new DateTime(2020, 1, 1, 12, 30, 15, DateTimeKind.Utc);
+                Assert.Equal("2020-01-01 12:30:15.000", converter.ConvertTo(time, typeof(string)));
+                Assert.Equal(time.ToLocalTime(), converter.ConvertFrom("2020-01-01 12:30:15.000"));
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = before;
             }
         }
     }

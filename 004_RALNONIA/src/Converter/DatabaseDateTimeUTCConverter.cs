@@ -57,8 +57,8 @@ namespace RALNONIA.Converter
                 }
 
                 // A value whose Kind is Unspecified is taken as local time by ToUniversalTime; the
-                // format matches the strftime text in DB_Schema.
-                return dtVal.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss.fff");
+                // format matches the strftime text in DB_Schema, whatever the culture's separators.
+                return dtVal.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
             }
             else
             {
