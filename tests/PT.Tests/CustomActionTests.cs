@@ -108,6 +108,11 @@ namespace PT.Tests
             Assert.Equal("0", MsiValue("MsiFeatureIconOverlay"));
             Assert.Contains("Types un-registered successfully: " + Path.Combine(install, "05SecureBoxOwnerSynced.dll"), ReadSetupLog());
             Assert.Equal(new[] { "otherproduct" }, Array.ConvertAll(Registry.LocalMachine.OpenSubKey(OverlayIdentifiers).GetSubKeyNames(), n => n.ToLowerInvariant()));
+
+            // An overlay that RegAsm cannot register fails the action and leaves the flag unset.
+            File.Delete(Path.Combine(install, "03SecureBoxNotOwnerLocked.dll"));
+            Assert.Equal(ActionResult.Failure, PT_CustomActions.RegisterIconOverlay(session));
+            Assert.Equal("0", MsiValue("MsiFeatureIconOverlay"));
         }
 
         [Fact]
@@ -123,6 +128,15 @@ namespace PT.Tests
             Registry.ClassesRoot.CreateSubKey(@"IDGARDFile\shell\open\command").SetValue("", "other.exe");
             Assert.Equal(ActionResult.Success, PT_CustomActions.CreateFileAssociation(session));
             Assert.Equal("other.exe", Registry.ClassesRoot.OpenSubKey(@"IDGARDFile\shell\open\command").GetValue(""));
+
+            Shared.PT_Installer_TalreRa.DeleteFileExtensions();
+            Assert.Null(Registry.ClassesRoot.OpenSubKey(".idgard"));
+            Assert.Null(Registry.ClassesRoot.OpenSubKey("IDGARDFile"));
+            Assert.Equal("0", MsiValue("MsiFeatureTalreRa"));
+            // Removing it again, with the extension now owned by another program, keeps that one.
+            Registry.ClassesRoot.CreateSubKey(".idgard").SetValue("", "OtherFile");
+            Shared.PT_Installer_TalreRa.DeleteFileExtensions();
+            Assert.Equal("OtherFile", Registry.ClassesRoot.OpenSubKey(".idgard").GetValue(""));
         }
 
         [Fact]

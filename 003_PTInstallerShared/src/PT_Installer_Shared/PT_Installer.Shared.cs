@@ -56,11 +56,17 @@ namespace PT_Installer_Shared
             foreach (Process pro in pr)
             {
                 // Kills every Explorer process of every session the process can reach, including
-                // other users' desktops when run elevated; Kill throws for processes it is not
-                // allowed to end.
+                // other users' desktops when run elevated; one it is not allowed to end, or that
+                // has already exited, is passed over so the rest and the restart still happen.
                 if (pro.ProcessName.Equals("EXPLORER", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    pro.Kill();
+                    try
+                    {
+                        pro.Kill();
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
             }
 
@@ -160,10 +166,14 @@ namespace PT_Installer_Shared
 
         public static void DeleteFileExtensions()
         {
-            // DeleteSubKeyTree throws when the key does not exist, so calling this without an
-            // association fails.
-            Registry.ClassesRoot.DeleteSubKeyTree(TalreRaKey);
-            Registry.ClassesRoot.DeleteSubKeyTree(TalreRaExtenstion);
+            // A missing key is no error, and the extension key is removed only while it points
+            // at our ProgId, so another program's association stays.
+            Registry.ClassesRoot.DeleteSubKeyTree(TalreRaKey, false);
+            using (RegistryKey extensionKey = Registry.ClassesRoot.OpenSubKey(TalreRaExtenstion))
+            {
+                if (TalreRaKey.Equals(extensionKey?.GetValue(null)))
+                    Registry.ClassesRoot.DeleteSubKeyTree(TalreRaExtenstion);
+            }
             PT_Installer_WinRegistry.SetMSIRegistry("MsiFeatureTalreRa", "0");
         }
 
@@ -246,7 +256,8 @@ namespace PT_Installer_Shared
             catch (Exception)
             {
                 // Logging never throws; a failure only breaks into an attached debugger.
-                Debugger.Break();
+                if (Debugger.IsAttached)
+                    Debugger.Break();
             }
         }
 

@@ -49,7 +49,7 @@ namespace PT_Installer_Shared
             log("Icon overlay Uninstalled successfully");
         }
 
-        private static void RegAsmWrapper(string installedLocation, string dllName, string regAsmParameter, out string logStandardOutput, out string logStandardError)
+        private static int RegAsmWrapper(string installedLocation, string dllName, string regAsmParameter, out string logStandardOutput, out string logStandardError)
         {
             // Only these two switches are passed through, so arbitrary RegAsm options cannot reach
             // the command line.
@@ -90,15 +90,18 @@ namespace PT_Installer_Shared
                 // Waits only after the streams are drained, since waiting first could block on a
                 // full pipe.
                 x.WaitForExit();
+                return x.ExitCode;
             }
         }
 
         private static void RegisterDLL(string installedLocation, string dllName, Action<string> log)
         {
-            RegAsmWrapper(installedLocation, dllName, "/codebase", out string logStandardOutput, out string logStandardError);
+            int exitCode = RegAsmWrapper(installedLocation, dllName, "/codebase", out string logStandardOutput, out string logStandardError);
 
             log(logStandardOutput);
             log(logStandardError);
+            if (exitCode != 0)
+                throw new InvalidOperationException(string.Format("RegAsm failed to register {0} (exit code {1})", dllName, exitCode));
         }
 
         private static void UnRegisterDLL(string installedLocation, string dllName, Action<string> log)
