@@ -86,6 +86,16 @@ namespace PT.Tests
             Assert.Equal("", PT_Installer_Constants.SSOUrl);
         }
 
+        [Fact]
+        public void ReadMSIRegistryValue_LogsWhatItCannotRead()
+        {
+            ProductKey("").DeleteValue("SSOUrl");
+
+            PostInstallation.ReadMSIRegistryValue();
+
+            Assert.Contains("Object reference not set to an instance of an object", ReadSetupLog());
+        }
+
         void WriteSilentInstallIni(string proxy)
         {
             File.WriteAllText(Path.Combine(Scratch, "idgardconfig.ini"),
@@ -169,15 +179,18 @@ namespace PT.Tests
             File.WriteAllText(Path.Combine(PT_Installer_StorageLocation.GetBackupPath(), "Config.ini"), "[IDGARDGENERALSETTINGS]\nDataDirectory=" + dataDirectory + "\n");
         }
 
-        [Fact]
-        public async Task SaveUserPreference_OnASilentInstallWithAProxyStoresTheProxy()
+        [Theory]
+        [InlineData("PasswordRequired=true\n", true)]
+        // Without the entry the proxy is stored as needing no password.
+        [InlineData("", false)]
+        public async Task SaveUserPreference_OnASilentInstallWithAProxyStoresTheProxy(string passwordRequired, bool stored)
         {
             var install = MakeInstallFolder();
             await PostInstallation.CopyDBFile();
             // An update whose data directory changed: the user's files are copied again from the
             // install folder, the settings written and the backup dropped before the proxy step.
             MakeUserBackup("/old");
-            WriteSilentInstallIni("EnableProxy=true\nProxyServer=proxy.local\nProxyPort=3128\nPasswordRequired=true\nUsername=ann\nPassword=secret\n");
+            WriteSilentInstallIni("EnableProxy=true\nProxyServer=proxy.local\nProxyPort=3128\n" + passwordRequired + "Username=ann\nPassword=secret\n");
             PostInstallation.ReadMSIRegistryValue();
 
             await PostInstallation.SaveUserPreference();
@@ -185,7 +198,7 @@ namespace PT.Tests
             Assert.Equal("proxy.local", Query(UserDatabase, "SELECT proxy_address FROM Proxy_Settings WHERE id = 1"));
             Assert.Equal("3128", Query(UserDatabase, "SELECT proxy_port FROM Proxy_Settings WHERE id = 1"));
             Assert.Equal(true, Query(UserDatabase, "SELECT is_proxy_attached FROM Proxy_Settings WHERE id = 1"));
-            Assert.Equal(true, Query(UserDatabase, "SELECT is_proxy_password_required FROM Proxy_Settings WHERE id = 1"));
+            Assert.Equal(stored, Query(UserDatabase, "SELECT is_proxy_password_required FROM Proxy_Settings WHERE id = 1"));
             var ini = new IniFile(Path.Combine(install, "DataFile", "Config.ini"));
             Assert.Equal("proxy.local", ini.ReadValue("IDGARDPROXYSETTINGS", "ProxyServer"));
             Assert.Equal("secret", ini.ReadValue("IDGARDPROXYSETTINGS", "Password"));
@@ -209,14 +222,15 @@ namespace PT.Tests
         }
 
         [Theory]
-        // Below 5.2.146 the SSO flags of the installed ini are rewritten.
-        [InlineData("5.2.145", "True")]
-        [InlineData("5.2.146", "")]
-        public async Task PerformVersionSpecificTask_RunsOnlyTheStepsAboveTheInstalledVersion(string installed, string ssoEnabled)
+        // Below 5.2.146 the SSO flags of the installed ini are rewritten; a missing SSO entry counts as false.
+        [InlineData("5.2.145", "true", "True")]
+        [InlineData("5.2.145", "", "False")]
+        [InlineData("5.2.146", "true", "")]
+        public async Task PerformVersionSpecificTask_RunsOnlyTheStepsAboveTheInstalledVersion(string installed, string sso, string ssoEnabled)
         {
             var install = MakeInstallFolder();
             var ini = new IniFile(Path.Combine(install, "DataFile", "Config.ini"));
-            ini.WriteValue("IDGARDGENERALSETTINGS", "SSO", "true");
+            ini.WriteValue("IDGARDGENERALSETTINGS", "SSO", sso);
             ini.WriteValue("IDGARDGENERALSETTINGS", "SSOEnabled", "");
             ini.WriteValue("IDGARDGENERALSETTINGS", "SAMLUrl", "https://saml.local");
             PT_Installer_Constants.InstalledVersion = installed;
@@ -225,6 +239,18 @@ namespace PT.Tests
 
             Assert.Equal(ssoEnabled, ini.ReadValue("IDGARDGENERALSETTINGS", "SSOEnabled"));
             Assert.Equal(ssoEnabled == "" ? "https://saml.local" : "", ini.ReadValue("IDGARDGENERALSETTINGS", "SAMLUrl"));
+            Assert.Contains("Perform version specific task completed...", ReadSetupLog());
+        }
+
+        [Fact]
+        public async Task PerformVersionSpecificTask_LogsAStepThatFails()
+        {
+            PT_Installer_Constants.InstalledVersion = "5.2.145";
+
+            // No product key names the install folder.
+            await Utilities.PerformVersionSpecificTask("/nonexistent");
+
+            Assert.Contains("Object reference not set to an instance of an object", ReadSetupLog());
         }
 
         [Fact]

@@ -340,8 +340,9 @@ namespace AfterInstalltionProcess
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Utilities.Log(ex.Message);
             }
         }
 
@@ -534,8 +535,8 @@ namespace AfterInstalltionProcess
                     // nothing if a row already exists, so the update that follows always has a row
                     // to change.
                     updateAppSettings = "Insert or Ignore INTO \"Proxy_Settings\" (\"id\", \"proxy_address\", \"proxy_port\", \"is_proxy_attached\", \"is_proxy_password_required\" , \"proxy_username\", \"proxy_password\", \"no_proxy\", \"created\", \"updated\" ) values(1,null,null,0,0,null,null,1,'"
-                        + DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss") + "','" + DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss") + "'); update Proxy_Settings set is_proxy_attached = '" + strProxyEnable + "',proxy_address = '" + EscapeSql(strProxyServer) + "', proxy_port = '"
-                        + EscapeSql(strProxyPort) + "' ,is_proxy_password_required = '" + Convert.ToInt32(Convert.ToBoolean(strProxyPasswordRequired)).ToString() + "',proxy_username = '" + EscapeSql(strProxyUserName) + "',proxy_password = '" + EscapeSql(strProxyPassword) + "',no_proxy = '"
+                        + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "'); update Proxy_Settings set is_proxy_attached = '" + strProxyEnable + "',proxy_address = '" + EscapeSql(strProxyServer) + "', proxy_port = '"
+                        + EscapeSql(strProxyPort) + "' ,is_proxy_password_required = '" + Convert.ToInt32(!string.IsNullOrEmpty(strProxyPasswordRequired) && Convert.ToBoolean(strProxyPasswordRequired)).ToString() + "',proxy_username = '" + EscapeSql(strProxyUserName) + "',proxy_password = '" + EscapeSql(strProxyPassword) + "',no_proxy = '"
                         + Convert.ToInt32(false).ToString() + "' ";
                     DBOperation.SetUserPreferences(updateAppSettings);
                     Utilities.Log("Proxy setting written in database");
@@ -766,7 +767,7 @@ namespace AfterInstalltionProcess
                             }
                         }
 
-                        Task.Delay(1000);
+                        Task.Delay(1000).Wait();
                     }
                     catch
                     {

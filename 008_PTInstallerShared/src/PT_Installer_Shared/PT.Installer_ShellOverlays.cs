@@ -52,7 +52,7 @@ namespace PT_Installer_Shared
         /// <summary>
         /// RegAsm .exe 를 활용하여 dll 을 등록하거나 등록을 해제한다.
         /// </summary>
-        private static void RegAsmWrapper(string installedLocation, string dllName, string regAsmParameter,
+        private static int RegAsmWrapper(string installedLocation, string dllName, string regAsmParameter,
             out string logStandardOutput, out string logStandardError)
         {
             // Only these two switches are accepted, because the same argument string is passed for
@@ -98,14 +98,17 @@ namespace PT_Installer_Shared
                 // WaitForExit comes after both reads, so the process has closed its streams before
                 // the exit is awaited.
                 proc.WaitForExit();
+                return proc.ExitCode;
             }
         }
 
         private static void RegisterDLL(string installedLocation, string dllName, Action<string> log)
         {
-            RegAsmWrapper(installedLocation, dllName, "/codebase", out var regout, out var regerr);
+            var exitCode = RegAsmWrapper(installedLocation, dllName, "/codebase", out var regout, out var regerr);
             log.Invoke(regout);
             log.Invoke(regerr);
+            if (exitCode != 0)
+                throw new InvalidOperationException($"RegAsm failed to register {dllName} (exit code {exitCode})");
         }
 
         private static void UnRegisterDLL(string installedLocation, string dllName, Action<string> log)

@@ -38,8 +38,10 @@ namespace PT_Installer_Shared
             }
             catch (Exception) // fallback in case of exception/error no logging is done BUT debugging state
             {
-                // A failure to log triggers a debugger break instead of an exception.
-                Debugger.Break();
+                // A failure to log triggers a debugger break, if one is attached, instead of an
+                // exception.
+                if (Debugger.IsAttached)
+                    Debugger.Break();
             }
         }
         

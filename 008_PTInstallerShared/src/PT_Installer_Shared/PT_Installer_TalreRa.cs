@@ -30,14 +30,18 @@ namespace PT_Installer_Shared
         }
 
         /// <summary>
-        /// Removes both the ProgID and the extension keys. DeleteSubKeyTree throws if either key is
-        /// missing.
+        /// Removes the ProgID and, while it points at that ProgID, the extension key; a missing key
+        /// is no error.
         /// </summary>
         public static void DeleteFileExtensions()
         {
             // delete extensions
-            Registry.ClassesRoot.DeleteSubKeyTree(TalreRaKey);
-            Registry.ClassesRoot.DeleteSubKeyTree(TalreRaExtenstion);
+            Registry.ClassesRoot.DeleteSubKeyTree(TalreRaKey, false);
+            using (var extensionKey = Registry.ClassesRoot.OpenSubKey(TalreRaExtenstion))
+            {
+                if (TalreRaKey.Equals(extensionKey?.GetValue("")))
+                    Registry.ClassesRoot.DeleteSubKeyTree(TalreRaExtenstion);
+            }
 
             // Write to MSI registry
             PT_Installer_WinRegistry.SetMSIRegistry("MsiFeatureTalreRa", "0");
@@ -77,7 +81,7 @@ namespace PT_Installer_Shared
 
         private static bool DoesFileAssociationExists(string extension)
         {
-            var hasExtension = Registry.ClassesRoot.OpenSubKey(extension);
+            using var hasExtension = Registry.ClassesRoot.OpenSubKey(extension);
 
             return hasExtension != null;
         }

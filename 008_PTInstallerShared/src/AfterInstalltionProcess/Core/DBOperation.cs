@@ -119,7 +119,7 @@ namespace AfterInstalltionProcess.Core
         {
             try
             {
-                var key = Utilities.GetKey().OpenSubKey(@"SOFTWARE\LORRATO\SecureBoxSync");
+                using var key = Utilities.GetKey().OpenSubKey(@"SOFTWARE\LORRATO\SecureBoxSync");
                 // Without the product's registry version value there is nothing to patch.
                 if (key == null || key.GetValue("Version") == null)
                     return;
@@ -175,16 +175,25 @@ namespace AfterInstalltionProcess.Core
 
                                 var userPreference = Resource.ResourceManager.GetString("Patch" + loopStart);
 
-                                using (var dbConnection = new SQLiteConnection("data source=" + userDatabase))
-                                using (var sqlCommand = new SQLiteCommand(dbConnection))
+                                // A database that cannot be patched is logged and the other users
+                                // still get the patch.
+                                try
                                 {
-                                    dbConnection.Open();
+                                    using (var dbConnection = new SQLiteConnection("data source=" + userDatabase))
+                                    using (var sqlCommand = new SQLiteCommand(dbConnection))
+                                    {
+                                        dbConnection.Open();
 
-                                    sqlCommand.CommandText = userPreference;
+                                        sqlCommand.CommandText = userPreference;
 
-                                    sqlCommand.ExecuteNonQuery();
+                                        sqlCommand.ExecuteNonQuery();
 
-                                    dbConnection.Close();
+                                        dbConnection.Close();
+                                    }
+                                }
+                                catch (Exception e)
+                                {
+                                    Utilities.Log(userDatabase + ": " + e.Message);
                                 }
                             }
                         }

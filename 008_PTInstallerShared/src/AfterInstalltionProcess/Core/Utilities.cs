@@ -50,7 +50,7 @@ namespace AfterInstalltionProcess.Core
         /// <summary>
         /// Runs each upgrade step whose version threshold is above the previously installed
         /// version. An older install can trigger several steps in order. Any exception ends the
-        /// remaining steps silently.
+        /// remaining steps and is logged.
         /// </summary>
         public static async Task PerformVersionSpecificTask(string installedLocation)
         {
@@ -85,11 +85,13 @@ namespace AfterInstalltionProcess.Core
                 {
                     // Fails into the outer catch if the registry key or InstallLocation value is
                     // missing.
-                    var filePath = Path.Combine(GetKey().OpenSubKey(@"SOFTWARE\LORRATO\SecureBoxSync").GetValue("InstallLocation").ToString(), "DataFile\\Config.ini");
+                    using var productKey = GetKey().OpenSubKey(@"SOFTWARE\LORRATO\SecureBoxSync");
+                    var filePath = Path.Combine(productKey.GetValue("InstallLocation").ToString(), "DataFile\\Config.ini");
                     var IniFile = new IniFile(filePath);
-                    // An empty or unreadable value makes Convert.ToBoolean throw, which ends all
-                    // later steps.
-                    var sso = Convert.ToBoolean(IniFile.ReadValue("IDGARDGENERALSETTINGS", "SSO"));
+                    // A missing or empty value counts as false; an unreadable one makes
+                    // Convert.ToBoolean throw, which ends all later steps.
+                    var ssoValue = IniFile.ReadValue("IDGARDGENERALSETTINGS", "SSO");
+                    var sso = !string.IsNullOrEmpty(ssoValue) && Convert.ToBoolean(ssoValue);
                     if (sso)
                     {
                         IniFile.WriteValue("IDGARDGENERALSETTINGS", "SSOEnabled", sso.ToString());
@@ -115,8 +117,9 @@ namespace AfterInstalltionProcess.Core
                 Log("Perform version specific task completed...");
 
             }
-            catch
+            catch (Exception ex)
             {
+                Log(ex.Message);
             }
         }
     }
