@@ -10,8 +10,8 @@ namespace PT_Installer_Shared
     {
         /// <summary>
         /// Kills every process named explorer, in any letter case. When asked, it then starts one
-        /// new explorer.exe. Process.Kill throws if a process cannot be ended, and that stops the
-        /// loop.
+        /// new explorer.exe. A process that cannot be ended, or has already exited, is passed over,
+        /// so the rest and the restart still happen.
         /// </summary>
         public static void KillWindowsExplorer(bool restart = false)
         {
@@ -20,7 +20,13 @@ namespace PT_Installer_Shared
             {
                 if (process.ProcessName.Equals("EXPLORER", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    process.Kill();
+                    try
+                    {
+                        process.Kill();
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
             }
 
