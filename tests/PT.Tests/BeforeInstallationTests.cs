@@ -11,7 +11,9 @@ namespace PT.Tests
 {
     public class BeforeInstallationTests : TestEnvironment
     {
+        /// <summary>A user's database as CopyDBFileToTemp backs it up, under the user's profile folder name.</summary>
         static readonly string BackupDatabase = Path.Combine(Path.GetTempPath(), "IDGARDBACKUP",
+            Path.GetFileName(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)),
             "{3C2CD56B-4E34-4219-B967-773BC956C93C}", "DataFile", "drabevex.sqlite");
 
         [Fact]

@@ -101,6 +101,7 @@ namespace BeforeInstallation
                     }
 
                     regKey.SetValue("SSOUrl", (string)ssoproxyhost);
+                    regKey.Close();
                 }
             });
 
@@ -256,27 +257,32 @@ namespace BeforeInstallation
                         return;
                     for (int i = indexval; i <= DictVer.Last().Value; i++)
                     {
-                        try
+                        // CopyDBFileToTemp keeps each user's database in a subfolder named after
+                        // the profile folder, so every backed-up user gets the patch.
+                        foreach (string userBackup in Directory.GetDirectories(PT_Installer_StorageLocation.GetBackupPath()))
                         {
-                            string databasepath = PT_Installer_StorageLocation.GetBackupPath() + @"\" + PT_Installer_StorageLocation.AssemblyGuidOfDatabaseService + @"\DataFile\drabevex.sqlite";
-                            if (File.Exists(databasepath))
+                            try
                             {
-                               // A missing resource, such as Patch4, returns null; the resulting
-                               // failure is caught below and the loop moves on to the next patch.
-                               // The first patch is named "Patch", without an index.
-                               string updatequery = Resource.ResourceManager.GetString(i == 0 ? "Patch" : "Patch" + i);
-                                var datasource = databasepath;
-                                using (SQLiteConnection sqlConnection = new SQLiteConnection("data source=" + datasource))
-                                using (SQLiteCommand sqlQuery = new SQLiteCommand(sqlConnection))
+                                string databasepath = userBackup + @"\" + PT_Installer_StorageLocation.AssemblyGuidOfDatabaseService + @"\DataFile\drabevex.sqlite";
+                                if (File.Exists(databasepath))
                                 {
-                                    sqlConnection.Open();
-                                    sqlQuery.CommandText = updatequery;
-                                    sqlQuery.ExecuteNonQuery();
-                                    sqlConnection.Close();
+                                    // A missing resource, such as Patch4, returns null; the resulting
+                                    // failure is caught below and the loop moves on to the next patch.
+                                    // The first patch is named "Patch", without an index.
+                                    string updatequery = Resource.ResourceManager.GetString(i == 0 ? "Patch" : "Patch" + i);
+                                    var datasource = databasepath;
+                                    using (SQLiteConnection sqlConnection = new SQLiteConnection("data source=" + datasource))
+                                    using (SQLiteCommand sqlQuery = new SQLiteCommand(sqlConnection))
+                                    {
+                                        sqlConnection.Open();
+                                        sqlQuery.CommandText = updatequery;
+                                        sqlQuery.ExecuteNonQuery();
+                                        sqlConnection.Close();
+                                    }
                                 }
                             }
+                            catch { }
                         }
-                        catch { }
                     }   
                 }
             }

@@ -42,7 +42,8 @@ namespace PT_Installer_Shared
             {
                 // Logging failures never propagate; they break into an attached debugger and are
                 // otherwise ignored.
-                Debugger.Break();
+                if (Debugger.IsAttached)
+                    Debugger.Break();
             }
         }
 
