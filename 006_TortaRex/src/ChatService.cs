@@ -102,7 +102,9 @@ namespace TortaRex
             }
             catch (Exception)
             {
-                Login().Wait();
+                // What fails here, such as a missing session, fails again on every try, so it is
+                // passed on to the caller.
+                throw;
             }
         }
     
@@ -145,7 +147,7 @@ namespace TortaRex
                 }
 
                 // Reached only for a 2xx status other than 200, such as 201 or 204.
-                throw new Exception(string.Format("Error! Response Code {0}, description: {1}", response.Status, response.Exception));
+                throw new Exception(string.Format("Error! Response Code {0}, description: {1}", (int)response.Result.StatusCode, response.Result.ReasonPhrase));
             }
 
             throw new Exception("Response object is null");

@@ -26,6 +26,11 @@ namespace TortaRex
 
         public static ProxySettings proxySettings { get; set; }
 
+        /// <summary>
+        /// How long the notification stream waits before it tries again to open.
+        /// </summary>
+        private static readonly System.TimeSpan ReconnectDelay = System.TimeSpan.FromSeconds(5);
+
 
         /// <summary>
         /// Builds a new handler and client for each call. Every exception, including a non-success
@@ -200,6 +205,9 @@ namespace TortaRex
             {
                 if (NetworkInterface.GetIsNetworkAvailable())
                 {
+                    // A stream that cannot be opened is tried again after a pause, not at once,
+                    // so a server that refuses connections is not called in an endless loop.
+                    await System.Threading.Tasks.Task.Delay(ReconnectDelay);
                     DoGetRequestLogin(url, userSession);
                 }
             }

@@ -74,6 +74,34 @@ namespace PT.Tests
         }
 
         [Fact]
+        public void TheNotificationStreamWaitsBeforeItTriesAgain()
+        {
+            // A server that takes each connection and closes it at once.
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            var connections = 0;
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                while (true)
+                {
+                    using (listener.AcceptTcpClient()) Interlocked.Increment(ref connections);
+                }
+            });
+
+            new HttpHandler().DoGetRequestLogin("http://localhost:" + ((System.Net.IPEndPoint)listener.LocalEndpoint).Port + "/notifications", session);
+            Thread.Sleep(2000);
+            listener.Stop();
+
+            Assert.Equal(1, connections);
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task LoginWithoutASessionFails()
+        {
+            await Assert.ThrowsAsync<NullReferenceException>(() => new ChatService(null, ProxySettings.Instance).Login());
+        }
+
+        [Fact]
         public void GetLastChatsGivesNullWhenNoServerAnswers()
         {
             // A program whose settings point at a port where no server runs: its own application
