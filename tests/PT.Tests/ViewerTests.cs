@@ -82,6 +82,18 @@ namespace PT.Tests
         }
 
         [Fact]
+        public void TheLocalOfflinePasswordIsReadWithoutChangingTheSharedKey()
+        {
+            var key = StorageUtilities.EncryptionKey;
+            StorageUtilities.EncryptionKey = Environment.UserName + StorageUtilities.FetchMacId();
+            File.WriteAllBytes(PT_Installer_Shared.PT_Installer_StorageLocation.GetBinPath() + "offline", StorageUtilities.AES_Encrypt(Encoding.UTF8.GetBytes("offline-secret")));
+            StorageUtilities.EncryptionKey = key;
+
+            Assert.Equal("offline-secret", StorageUtilities.ReadOfflinePasswordLocal("offline"));
+            Assert.Equal(key, StorageUtilities.EncryptionKey);
+        }
+
+        [Fact]
         public void TheOfflinePasswordIsReadFromTheDatabase()
         {
             Assert.Equal("", OfflineBoxes.ReadOfflinePassword());

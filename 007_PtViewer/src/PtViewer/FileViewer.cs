@@ -30,7 +30,8 @@ namespace PtViewer
                 try
                 {
                     // A copy whose write time differs from its creation time was edited, so it is
-                    // encrypted back over the original; an unchanged copy is just deleted.
+                    // encrypted back over the original; an unchanged copy is just deleted. A failure
+                    // is passed on, so the edited copy is not decrypted over and the user is told.
                     if (File.Exists(unEncryptedFilePath) && 
                         File.GetLastWriteTime(unEncryptedFilePath).TrimMilliseconds() != File.GetCreationTime(unEncryptedFilePath).TrimMilliseconds())
                     {
@@ -47,7 +48,10 @@ namespace PtViewer
                     else
                         File.Delete(unEncryptedFilePath);
                 }
-                catch { }
+                catch
+                {
+                    throw;
+                }
 
                 var filePath = string.Empty;
                 try

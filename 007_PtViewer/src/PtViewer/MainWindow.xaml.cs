@@ -21,12 +21,12 @@ namespace PtViewer
             PictureBoxLoading.Image = TalreRa.Properties.Resources._35;
         }
         /// <summary>
-        /// Task.Delay is not awaited, so this method does not wait.
+        /// Shows the loading picture and waits five seconds without blocking the window.
         /// </summary>
         public async void Wait()
         {
             PictureBoxLoading.Image = TalreRa.Properties.Resources._35;
-            System.Threading.Tasks.Task.Delay(5000);
+            await System.Threading.Tasks.Task.Delay(5000);
         }
 
         private void btnClose_Menu_Click(object sender, RoutedEventArgs e)

@@ -194,9 +194,9 @@ namespace SELVAVO.Core
             {
                 await Task.Run(() =>
                 {
-                    // Blocks on the async check with .Result; this runs inside Task.Run, off the
-                    // calling thread.
-                    var offlineBox = TalreRa.Core.OfflineBoxes.IsBoxOffline(normalfilepath).Result;
+                    // Blocks on the async check; this runs inside Task.Run, off the calling thread.
+                    // GetResult passes its error on unwrapped, so the catches below see it.
+                    var offlineBox = TalreRa.Core.OfflineBoxes.IsBoxOffline(normalfilepath).GetAwaiter().GetResult();
 
                     // Throws if filename has no dot, since LastIndexOf returns -1.
                     fileEncrypted = normalfilepath + "\\~(secure)" + filename.Substring(0, filename.LastIndexOf("."));
@@ -314,26 +314,22 @@ namespace SELVAVO.Core
         {
             try
             {
-                // EncryptionKey is temporarily switched to user name plus MAC so this file
-                // decrypts with that key.
-                EncryptionKey = Environment.UserName + FetchMacId();
+                // This file decrypts with user name plus MAC in place of EncryptionKey; the key is
+                // made here, so EncryptionKey stays as it is for work running at the same time.
+                var bsEnc = Encoding.UTF8.GetBytes(Environment.UserName + FetchMacId());
+                bsEnc = StorageUtilities.CombineByteArray(bsEnc, DrabevexService.ClientSecret);
+                var encryptionKeyHash = new System.Security.Cryptography.SHA256Managed().ComputeHash(bsEnc);
 
                 var binPath = PT_Installer_StorageLocation.GetBinPath();
 
                 if (File.Exists(binPath + filename))
                 {
-                    var data = StorageUtilities.AES_Decrypt(File.ReadAllBytes(binPath + filename));
+                    var data = TalreRa.Core.EncyptDecrypt.AES_Decrypt(File.ReadAllBytes(binPath + filename), encryptionKeyHash);
                     return System.Text.Encoding.UTF8.GetString(data);
                 }
             }
             catch
             {
-            }
-            finally
-            {
-                // Always restores the normal key, even after a failure; GenerateIK can throw here
-                // and replace any return value with that exception.
-                EncryptionKey = GenerateIK();
             }
 
             return "";
