@@ -289,12 +289,13 @@ namespace IDGARDLOGIN
                 // The login call runs off the UI thread so the window keeps painting. Its result
                 // comes back only through _loginresult, and only code after this await touches
                 // controls.
+                _loginresult = null;
                 await Task.Run(() =>
                 {
                     try
                     {
-                        // An exception here is only logged. In that case _loginresult keeps
-                        // whatever value it held before this call.
+                        // An exception here is only logged. In that case _loginresult stays null
+                        // and no earlier result is acted on again.
                         _loginresult = loginservice.Login(_username, _password, Platform.WindowsDesktop, version, GenerateClientToken(), verifyToken ?? null);
                         DrabevexService.ClientSecret = loginservice.GetUserSecret();
 
@@ -324,21 +325,23 @@ namespace IDGARDLOGIN
                                 LoggerIdgardLogin.Log("Login information saved to database");
 
                                 // This must run before the checks below, because they read
-                                // DrabevexService.userSession, which this method assigns.
+                                // DrabevexService.userSession, which this method assigns for
+                                // every user it lets in; a blocked guest gets none.
                                 await LoginSuccessfullyOperation();
                                 
-                                if (!StorageUtilities.GetDoNoShowSetting(DrabevexService.userSession.Username) &&
+                                if (DrabevexService.userSession != null &&
+                                    !StorageUtilities.GetDoNoShowSetting(DrabevexService.userSession.Username) &&
                                     !new LocalBackupConfig(DrabevexService.userSession.Username).BackupExists &&
                                     new LocalBackup(DrabevexService.boxService, new LocalBackupConfig(DrabevexService.userSession.Username)).ShouldBackup)
                                 {
                                     new View.LocalBackupWindow(false).ShowDialog();
                                 }
-                                // A user who is neither ADMIN nor EMPLOYEE is logged out and the
-                                // session cleared when guests are not allowed. The window then
-                                // stays open instead of hiding.
+                                // A user who is neither ADMIN nor EMPLOYEE is logged out of the
+                                // session made for them and the session cleared when guests are
+                                // not allowed. The window then stays open instead of hiding.
                                 if (UserTypeInfo.userType != "ADMIN" && UserTypeInfo.userType != "EMPLOYEE" && !App.allowGuests)
                                 {
-                                    loginservice.Logout(DrabevexService.userSession);
+                                    loginservice.Logout(Usersession);
                                     DrabevexService.userSession = null;
                                     return;
                                 }
@@ -352,6 +355,7 @@ namespace IDGARDLOGIN
                         // Swaps to the verification panel. Because that grid is now visible, the
                         // next ProcessLoginThread call sends the typed code.
                         case LoginStatusCode.TwoFactorAuthenticationRequired:
+                            IsTwoWayAunthentication = true;
                             grdUserNamePassword.Visibility = Visibility.Hidden;
                             grdVerification.Visibility = Visibility.Visible;
                             pbVerficationCode.Password = "";
