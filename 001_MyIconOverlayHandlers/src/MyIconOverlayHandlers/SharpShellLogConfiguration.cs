@@ -32,7 +32,7 @@ namespace MyIconOverlayHandlers
         {
             // A missing key yields null rather than a default object, so every caller must check
             // for null.
-            RegistryKey registryKey = Registry.LocalMachine.OpenSubKey("Software\\SharpShell");
+            using RegistryKey registryKey = Registry.LocalMachine.OpenSubKey("Software\\SharpShell");
             if (registryKey == null)
             {
                 return null;
