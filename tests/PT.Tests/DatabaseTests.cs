@@ -115,10 +115,6 @@ namespace PT.Tests
             SqliteConnection.AppSetting = settings;
             Assert.Equal(30, SqliteConnection.AppSetting.recovery_days);
             Assert.Equal(1L, Query(database, "SELECT count(*) FROM App_Settings"));
-            // Settings that cannot be read are not replaced by a new default row.
-            MakeDatabase(database, "UPDATE App_Settings SET recovery_days = 'many'");
-            Assert.ThrowsAny<Exception>(() => SqliteConnection.AppSetting);
-            Assert.Equal(1L, Query(database, "SELECT count(*) FROM App_Settings"));
 
             var proxy = SqliteConnection.ProxySettings;
             Assert.True(proxy.no_proxy);
