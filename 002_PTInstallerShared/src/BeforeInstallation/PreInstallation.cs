@@ -255,11 +255,12 @@ namespace BeforeInstallation
                     // An installed version at or beyond the last listed one needs no patches.
                     if (indexval == -1)
                         return;
+                    // CopyDBFileToTemp keeps each user's database in a subfolder named after the
+                    // profile folder, so every backed-up user gets the patch.
+                    string[] userBackups = Directory.GetDirectories(PT_Installer_StorageLocation.GetBackupPath());
                     for (int i = indexval; i <= DictVer.Last().Value; i++)
                     {
-                        // CopyDBFileToTemp keeps each user's database in a subfolder named after
-                        // the profile folder, so every backed-up user gets the patch.
-                        foreach (string userBackup in Directory.GetDirectories(PT_Installer_StorageLocation.GetBackupPath()))
+                        foreach (string userBackup in userBackups)
                         {
                             try
                             {
