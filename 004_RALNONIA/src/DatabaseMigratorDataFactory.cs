@@ -480,8 +480,9 @@ User_Info	nickname	TEXT	0		0",
         internal static DatabaseMigratorData Get_1000()
         {
             // ID is an INTEGER primary key, so an insert that leaves ID out gets the next free
-            // number and the table keeps one row per version. Both timestamps are filled in by SQLite when a row is inserted, one in
-            // UTC and one in local time, with millisecond precision.
+            // number and the table keeps one row per version. Both timestamps are filled in by
+            // SQLite when a row is inserted, one in UTC and one in local time, with millisecond
+            // precision.
             var tab_dbSchema = @"
             CREATE TABLE IF NOT EXISTS 'DB_Schema' (
                 'ID'       INTEGER   NOT NULL   DEFAULT 1,
