@@ -100,7 +100,7 @@ namespace BeforeInstallation
                         regKey.SetValue("SSOenable", "");
                     }
 
-                    regKey.SetValue("SSOUrl", (string)ssoproxyhost);
+                    regKey.SetValue("SSOUrl", ssoproxyhost);
                     regKey.Close();
                 }
             });
@@ -271,8 +271,7 @@ namespace BeforeInstallation
                                     // failure is caught below and the loop moves on to the next patch.
                                     // The first patch is named "Patch", without an index.
                                     string updatequery = Resource.ResourceManager.GetString(i == 0 ? "Patch" : "Patch" + i);
-                                    var datasource = databasepath;
-                                    using (SQLiteConnection sqlConnection = new SQLiteConnection("data source=" + datasource))
+                                    using (SQLiteConnection sqlConnection = new SQLiteConnection("data source=" + databasepath))
                                     using (SQLiteCommand sqlQuery = new SQLiteCommand(sqlConnection))
                                     {
                                         sqlConnection.Open();

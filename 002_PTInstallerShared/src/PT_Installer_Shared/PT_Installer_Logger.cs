@@ -54,7 +54,7 @@ namespace PT_Installer_Shared
         public static string GetText_BeginningLogFile(string description)
         {
             var logStr = new StringBuilder();
-            var line1 = "=== " + description + " process started " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + " ===";
+            var line1 = "=== " + description + " process started " + DateTime.Now.ToString(LogDateTimeFormat) + " ===";
             var line2 = new string('=', line1.Length);
             logStr.AppendLine();
             logStr.AppendLine(line2);
@@ -79,7 +79,7 @@ namespace PT_Installer_Shared
         {
             var logStr = new StringBuilder();
 
-            var line1 = "=== " + description + " process done " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + " ===";
+            var line1 = "=== " + description + " process done " + DateTime.Now.ToString(LogDateTimeFormat) + " ===";
             var line2 = new string('=', line1.Length);
             logStr.AppendLine();
             logStr.AppendLine(line1);
