@@ -112,7 +112,7 @@ namespace PT_Installer_Shared
                 {
                     log.Invoke("No installedLocation in registry found, FALLBACK to PogramFolder(s)");
 
-                    var insalledLocations = new List<string>
+                    var installedLocations = new List<string>
                     {
                         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"LORRATO\SELVAVO"),
                         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"LORRATO\SELVAVO"),
@@ -120,7 +120,7 @@ namespace PT_Installer_Shared
 
                     // The 64-bit Program Files folder is tried before the x86 one; the first
                     // folder that exists wins.
-                    foreach (var location in insalledLocations)
+                    foreach (var location in installedLocations)
                     {
                         if (Directory.Exists(location))
                         {
@@ -160,7 +160,7 @@ namespace PT_Installer_Shared
 
             int result = CreateFileAssociation($"\"{AssemblyPath}\" \"%1\"", iconPath, extension, TalreRaKey, TalreRaDescription);
             // The feature flag is written even when CreateFileAssociation returned 0 or -1.
-            PT_Installer_WinRegistry.SetMSIRegistry("MsiFeatureTalreRa", "1");
+            PT_Installer_WinRegistry.SetMSIRegistry(PT_Installer_WinRegistry.regKeyMsiFeatureTalreRa, "1");
             return result > 0;
         }
 
@@ -174,7 +174,7 @@ namespace PT_Installer_Shared
                 if (TalreRaKey.Equals(extensionKey?.GetValue(null)))
                     Registry.ClassesRoot.DeleteSubKeyTree(TalreRaExtenstion);
             }
-            PT_Installer_WinRegistry.SetMSIRegistry("MsiFeatureTalreRa", "0");
+            PT_Installer_WinRegistry.SetMSIRegistry(PT_Installer_WinRegistry.regKeyMsiFeatureTalreRa, "0");
         }
 
         private static int CreateFileAssociation(string path, string iconPath, string extension = TalreRaExtenstion, string key = TalreRaKey,  string description = TalreRaDescription)
@@ -329,7 +329,7 @@ namespace PT_Installer_Shared
         {
             // Used as the result whenever the registry key is missing or reading it throws, so
             // this method never throws.
-            var v = Environment.OSVersion.ToString();
+            var friendlyVersion = Environment.OSVersion.ToString();
             try
             {
                 using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", false))
@@ -355,15 +355,15 @@ namespace PT_Installer_Shared
                         pairs.Add("Is64BitOperatingSystem", Environment.Is64BitOperatingSystem.ToString());
                         pairs.Add("SELVAVO", PT_Installer_Constants.AppVersion);
 
-                        v = FormatToTable(pairs);
+                        friendlyVersion = FormatToTable(pairs);
                     }
                 }
 
-                return v;
+                return friendlyVersion;
             }
             catch
             {
-                return v;
+                return friendlyVersion;
             }
         }
 

@@ -62,7 +62,6 @@ namespace PT_Installer_Shared
             // the registry view that 64-bit Explorer reads.
             var netFrameworkPath = Path.Combine(systemRootPath, "Microsoft.NET", Environment.Is64BitOperatingSystem ? "Framework64" : "Framework", "v4.0.30319");
 
-            Process process = new Process();
             ProcessStartInfo startInfo = new ProcessStartInfo {
                 WindowStyle = ProcessWindowStyle.Hidden,
                 FileName = Path.Combine(netFrameworkPath, "RegAsm.exe"),
@@ -81,16 +80,15 @@ namespace PT_Installer_Shared
             // With UseShellExecute false, the verb is not applied, so RegAsm runs with the
             // caller's rights.
             startInfo.Verb = "runas";
-            process.StartInfo = startInfo;
-            using (var x = Process.Start(startInfo)) {
+            using (var regAsmProcess = Process.Start(startInfo)) {
                 // Stdout is read to the end before stderr. If RegAsm filled the stderr pipe first,
                 // both processes would wait on each other.
-                logStandardOutput = string.Format("Trace of StandardOutput {0}: {1}", dllName, x.StandardOutput.ReadToEnd());
-                logStandardError = string.Format("Trace of StandardError {0}: {1}", dllName, x.StandardError.ReadToEnd());
+                logStandardOutput = string.Format("Trace of StandardOutput {0}: {1}", dllName, regAsmProcess.StandardOutput.ReadToEnd());
+                logStandardError = string.Format("Trace of StandardError {0}: {1}", dllName, regAsmProcess.StandardError.ReadToEnd());
                 // Waits only after the streams are drained, since waiting first could block on a
                 // full pipe.
-                x.WaitForExit();
-                return x.ExitCode;
+                regAsmProcess.WaitForExit();
+                return regAsmProcess.ExitCode;
             }
         }
 
@@ -121,8 +119,8 @@ namespace PT_Installer_Shared
             try {
                 await Task.Run(() => {
                     try {
-                        foreach (var item in PT_Installer_WinRegistry.GetRegistryViews()) {
-                            using (RegistryKey overlayHandlerKeys = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, item)) {
+                        foreach (var registryView in PT_Installer_WinRegistry.GetRegistryViews()) {
+                            using (RegistryKey overlayHandlerKeys = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView)) {
                                 using (RegistryKey shellIconOverlayIdentifiers = overlayHandlerKeys.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\ShellIconOverlayIdentifiers", true)) {
                                     if (shellIconOverlayIdentifiers != null) {
                                         string[] overlayNames = new string[] {
@@ -137,21 +135,21 @@ namespace PT_Installer_Shared
                                         // 15 × 4 names × 5 states = 300 deletions per view.
                                         for (int i = 0; i < 15; i++) {
                                             var space = i == 0 ? string.Empty : new string(' ', i);
-                                            foreach (string item2 in overlayNames) {
+                                            foreach (string overlayName in overlayNames) {
                                                 // The key name begins with a literal double quote
                                                 // after the padding, for example two spaces then
                                                 // "01IDGARDBlocked.
-                                                var subKeyPath = string.Format("{0}{1}", space, "\"01" + item2 + "Blocked");
+                                                var subKeyPath = string.Format("{0}{1}", space, "\"01" + overlayName + "Blocked");
                                                 // Passing false makes a missing key a no-op instead
                                                 // of an exception.
                                                 shellIconOverlayIdentifiers.DeleteSubKeyTree(subKeyPath, false);
-                                                subKeyPath = string.Format("{0}{1}", space, "\"02" + item2 + "Syncing");
+                                                subKeyPath = string.Format("{0}{1}", space, "\"02" + overlayName + "Syncing");
                                                 shellIconOverlayIdentifiers.DeleteSubKeyTree(subKeyPath, false);
-                                                subKeyPath = string.Format("{0}{1}", space, "\"03" + item2 + "NotOwnerLocked");
+                                                subKeyPath = string.Format("{0}{1}", space, "\"03" + overlayName + "NotOwnerLocked");
                                                 shellIconOverlayIdentifiers.DeleteSubKeyTree(subKeyPath, false);
-                                                subKeyPath = string.Format("{0}{1}", space, "\"04" + item2 + "OwnerLocked");
+                                                subKeyPath = string.Format("{0}{1}", space, "\"04" + overlayName + "OwnerLocked");
                                                 shellIconOverlayIdentifiers.DeleteSubKeyTree(subKeyPath, false);
-                                                subKeyPath = string.Format("{0}{1}", space, "\"05" + item2 + "OwnerSynced");
+                                                subKeyPath = string.Format("{0}{1}", space, "\"05" + overlayName + "OwnerSynced");
                                                 shellIconOverlayIdentifiers.DeleteSubKeyTree(subKeyPath, false);
                                             }
                                         }

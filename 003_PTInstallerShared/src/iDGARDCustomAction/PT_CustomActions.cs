@@ -41,7 +41,7 @@ namespace iDGARDCustomAction
                 // every message that is > 0 and != 1602 !!! will cancel the install process
                 // ERROR_INSTALL_FAILURE = 1603 FATAL_ERROR occurred during installation.
                 // https://docs.microsoft.com/en-us/windows/win32/msi/error-codes?redirectedfrom=MSDN
-                return Microsoft.Deployment.WindowsInstaller.ActionResult.Failure;
+                return ActionResult.Failure;
             }
             finally
             {

@@ -14,7 +14,7 @@ namespace iDGARDCustomAction.Services
         /// Check if PT is installet via registry ('Uninstall' path in registry)
         /// </summary>
         /// <returns></returns>
-        internal static bool CheckViaRegistry(string version, string instaledlLocation)
+        internal static bool CheckViaRegistry(string version, string installedLocation)
         {
             try
             {
@@ -23,7 +23,7 @@ namespace iDGARDCustomAction.Services
                 // This only logs the values passed in and always returns true unless logging
                 // throws, so a missing version or location still gives true.
                 LoggerService.Log(string.IsNullOrEmpty(version) ? "No PT Version found!" : "Current PT Version is : " + version);
-                LoggerService.Log(string.IsNullOrEmpty(instaledlLocation) ? "No PT InstalledLocation found!" : "Current PT InstalledLocation is : " + instaledlLocation);
+                LoggerService.Log(string.IsNullOrEmpty(installedLocation) ? "No PT InstalledLocation found!" : "Current PT InstalledLocation is : " + installedLocation);
 
                 return true;
             }
@@ -48,7 +48,7 @@ namespace iDGARDCustomAction.Services
             {
                 LoggerService.Log($"Check (via ProgramFiles) if PT is installed?");
 
-                var insalledLocations = new List<string>
+                var installedLocations = new List<string>
                 {
                     Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"LORRATO\SELVAVO"),
                     Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"LORRATO\SELVAVO"),
@@ -57,14 +57,14 @@ namespace iDGARDCustomAction.Services
                 // default folders and then gets logged twice.
                 if (!string.IsNullOrWhiteSpace(installationPath))
                 {
-                    insalledLocations.Add(installationPath);
+                    installedLocations.Add(installationPath);
                 }
 
                 bool foundIDGARD = false;
 
                 // Every location is checked and logged even after a match, so the log lists all
                 // candidate paths.
-                foreach (var location in insalledLocations)
+                foreach (var location in installedLocations)
                 {
                     bool foundSelvaVo = false;
                     var pathToCheck = Path.Combine(location, "SELVAVO.exe");
