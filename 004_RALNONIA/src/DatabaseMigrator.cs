@@ -123,20 +123,20 @@ internal class DatabaseMigrator
                 if (version == -1L)
                 {
                     var newLine = Environment.NewLine;
-                    var newLineLenght = newLine.Length;
+                    var newLineLength = newLine.Length;
 
                     dbSchemaExtended = SQLiteInfoService.GetDBSchemaExtended(context.Database.Connection, "\t");
                     if (dbSchemaExtended.StartsWith(newLine))
                     {
-                        dbSchemaExtended = dbSchemaExtended.Remove(0, newLineLenght);
+                        dbSchemaExtended = dbSchemaExtended.Remove(0, newLineLength);
                     }
                     if (dbSchemaExtended.EndsWith(newLine))
                     {
-                        dbSchemaExtended = dbSchemaExtended.Remove(dbSchemaExtended.Length - newLineLenght, newLineLenght);
+                        dbSchemaExtended = dbSchemaExtended.Remove(dbSchemaExtended.Length - newLineLength, newLineLength);
                     }
                     // Both sides are lower-cased, booleans become 0 and 1, and quotes are dropped,
                     // so "True\t" in either text compares equal to "1\t".
-                    dbSchemaExtended = dbSchemaExtended.Replace("DB_Null_Value", "");
+                    dbSchemaExtended = dbSchemaExtended.Replace(SQLiteInfoService.str_DB_Null, "");
                     dbSchemaExtended = dbSchemaExtended.Replace("\r", "");
                     dbSchemaExtended = dbSchemaExtended.ToLowerInvariant();
                     dbSchemaExtended = dbSchemaExtended.Replace("false\t", "0\t");

@@ -479,24 +479,14 @@ User_Info	nickname	TEXT	0		0",
         /// </summary>
         internal static DatabaseMigratorData Get_1000()
         {
-            // ID is an INTEGER primary key, so an insert that leaves ID out gets the next free
-            // number and the table keeps one row per version. Both timestamps are filled in by
+            // DB_Schema's ID is an INTEGER primary key, so an insert that leaves ID out gets the
+            // next free number and the table keeps one row per version. Both timestamps are filled in by
             // SQLite when a row is inserted, one in UTC and one in local time, with millisecond
             // precision.
-            var tab_dbSchema = @"
-            CREATE TABLE IF NOT EXISTS 'DB_Schema' (
-                'ID'       INTEGER   NOT NULL   DEFAULT 1,
-                'Mode'     TEXT      NOT NULL   DEFAULT 'Update',
-                'Schema'   INTEGER   NOT NULL,
-                'UTC'      TEXT      NOT NULL   DEFAULT (strftime('%Y-%m-%d %H:%M:%f', 'now')),
-                'LOCAL'    TEXT      NOT NULL   DEFAULT (strftime('%Y-%m-%d %H:%M:%f', 'now', 'localtime')),
-            PRIMARY KEY('ID')
-            )
-        ;";
             return new DatabaseMigratorData("1000", null,
                 new List<string>()
                 {
-                    tab_dbSchema,
+                    SQLiteSchemaService.createTab_DB_Schema_v1,
                     createTab_App_Settings_v5_5_9,
                     createTab_Block_Info_v5_5_9,
                     createTab_Box_Info_v5_5_9,
@@ -509,7 +499,7 @@ User_Info	nickname	TEXT	0		0",
                 },
                 new List<string>()
                 {
-                    tab_dbSchema
+                    SQLiteSchemaService.createTab_DB_Schema_v1
                 });
         }
 
@@ -520,22 +510,12 @@ User_Info	nickname	TEXT	0		0",
         /// </summary>
         internal static DatabaseMigratorData Get_1001()
         {
-            var tab_dbSchema = @"
-            CREATE TABLE IF NOT EXISTS 'DB_Schema' (
-                'ID'       INTEGER   NOT NULL   DEFAULT 1,
-                'Mode'     TEXT      NOT NULL   DEFAULT 'Update',
-                'Schema'   INTEGER   NOT NULL,
-                'UTC'      TEXT      NOT NULL   DEFAULT (strftime('%Y-%m-%d %H:%M:%f', 'now')),
-                'LOCAL'    TEXT      NOT NULL   DEFAULT (strftime('%Y-%m-%d %H:%M:%f', 'now', 'localtime')),
-            PRIMARY KEY('ID')
-            )
-        ;";
             // createTab_UI_Settings_1001 appears in both lists: in the full create list for new
             // databases, and in the update list for databases that are upgrading.
             return new DatabaseMigratorData("1001", null,
                 new List<string>()
                 {
-                    tab_dbSchema,
+                    SQLiteSchemaService.createTab_DB_Schema_v1,
                     createTab_App_Settings_v5_5_9,
                     createTab_Block_Info_v5_5_9,
                     createTab_Box_Info_v5_5_9,
@@ -559,20 +539,10 @@ User_Info	nickname	TEXT	0		0",
         /// </summary>
         internal static DatabaseMigratorData Get_1002()
         {
-            var tab_dbSchema = @"
-            CREATE TABLE IF NOT EXISTS 'DB_Schema' (
-                'ID'       INTEGER   NOT NULL   DEFAULT 1,
-                'Mode'     TEXT      NOT NULL   DEFAULT 'Update',
-                'Schema'   INTEGER   NOT NULL,
-                'UTC'      TEXT      NOT NULL   DEFAULT (strftime('%Y-%m-%d %H:%M:%f', 'now')),
-                'LOCAL'    TEXT      NOT NULL   DEFAULT (strftime('%Y-%m-%d %H:%M:%f', 'now', 'localtime')),
-            PRIMARY KEY('ID')
-            )
-        ;";
             return new DatabaseMigratorData("1002", null,
                 new List<string>()
                 {
-                    tab_dbSchema,
+                    SQLiteSchemaService.createTab_DB_Schema_v1,
                     createTab_App_Settings_v5_5_9,
                     createTab_Block_Info_v5_5_9,
                     createTab_Box_Info_v5_5_9,
@@ -596,20 +566,10 @@ User_Info	nickname	TEXT	0		0",
         /// </summary>
         internal static DatabaseMigratorData Get_1003()
         {
-            var tab_dbSchema = @"
-            CREATE TABLE IF NOT EXISTS 'DB_Schema' (
-                'ID'       INTEGER   NOT NULL   DEFAULT 1,
-                'Mode'     TEXT      NOT NULL   DEFAULT 'Update',
-                'Schema'   INTEGER   NOT NULL,
-                'UTC'      TEXT      NOT NULL   DEFAULT (strftime('%Y-%m-%d %H:%M:%f', 'now')),
-                'LOCAL'    TEXT      NOT NULL   DEFAULT (strftime('%Y-%m-%d %H:%M:%f', 'now', 'localtime')),
-            PRIMARY KEY('ID')
-            )
-        ;";
             return new DatabaseMigratorData("1003", null,
                 new List<string>()
                 {
-                    tab_dbSchema,
+                    SQLiteSchemaService.createTab_DB_Schema_v1,
                     createTab_App_Settings_v5_5_9,
                     createTab_Block_Info_v5_5_9,
                     createTab_Box_Info_v5_5_9,

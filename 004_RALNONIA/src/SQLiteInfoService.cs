@@ -107,34 +107,34 @@ namespace RALNONIA
 
             // No options, so matching is case sensitive and '.' and anchors keep their default
             // meaning.
-            System.Text.RegularExpressions.RegexOptions defautOptions = System.Text.RegularExpressions.RegexOptions.None;
+            System.Text.RegularExpressions.RegexOptions defaultOptions = System.Text.RegularExpressions.RegexOptions.None;
 
             // space #################
-            System.Text.RegularExpressions.Regex rgxSpaceMultiple = new System.Text.RegularExpressions.Regex(@"[ ]{2,}", defautOptions);
+            System.Text.RegularExpressions.Regex rgxSpaceMultiple = new System.Text.RegularExpressions.Regex(@"[ ]{2,}", defaultOptions);
             // Collapses runs of two or more literal spaces into one, e.g. "a    b" becomes "a b";
             // single spaces are left alone.
             dbSchema = rgxSpaceMultiple.Replace(dbSchema, @" ");
 
             // \t ####################
-            System.Text.RegularExpressions.Regex rgxTabMultiple = new System.Text.RegularExpressions.Regex(@"(\\t){2,}", defautOptions);
+            System.Text.RegularExpressions.Regex rgxTabMultiple = new System.Text.RegularExpressions.Regex(@"(\\t){2,}", defaultOptions);
             // The pattern matches the two-character text backslash-t, not a real tab, so only
             // escaped sequences as they appear in stored text are collapsed.
             dbSchema = rgxTabMultiple.Replace(dbSchema, @"\t");
 
             // \n ####################
-            System.Text.RegularExpressions.Regex rgxnNewLineMultiple = new System.Text.RegularExpressions.Regex(@"(\\n){2,}", defautOptions);
+            System.Text.RegularExpressions.Regex rgxnNewLineMultiple = new System.Text.RegularExpressions.Regex(@"(\\n){2,}", defaultOptions);
             dbSchema = rgxnNewLineMultiple.Replace(dbSchema, @"\n");
 
             // \f ####################
-            System.Text.RegularExpressions.Regex rgxnFormFeedMultiple = new System.Text.RegularExpressions.Regex(@"(\\f){2,}", defautOptions);
+            System.Text.RegularExpressions.Regex rgxnFormFeedMultiple = new System.Text.RegularExpressions.Regex(@"(\\f){2,}", defaultOptions);
             dbSchema = rgxnFormFeedMultiple.Replace(dbSchema, @"\f");
 
             // \r ####################
-            System.Text.RegularExpressions.Regex rgxnCarriageReturnMultiple = new System.Text.RegularExpressions.Regex(@"(\\r){2,}", defautOptions);
+            System.Text.RegularExpressions.Regex rgxnCarriageReturnMultiple = new System.Text.RegularExpressions.Regex(@"(\\r){2,}", defaultOptions);
             dbSchema = rgxnCarriageReturnMultiple.Replace(dbSchema, @"\r");
 
             // system newLine ########
-            System.Text.RegularExpressions.Regex rgxnNewLineEnvMultiple = new System.Text.RegularExpressions.Regex($@"({System.Environment.NewLine}){{2,}}", defautOptions);
+            System.Text.RegularExpressions.Regex rgxnNewLineEnvMultiple = new System.Text.RegularExpressions.Regex($@"({System.Environment.NewLine}){{2,}}", defaultOptions);
             // Real line breaks are collapsed here, unlike the escaped forms above; on Windows two
             // CRLF pairs become one CRLF.
             dbSchema = rgxnNewLineEnvMultiple.Replace(dbSchema, System.Environment.NewLine);
@@ -178,7 +178,7 @@ namespace RALNONIA
                 tabNameParam.ParameterName = "@tabName";
                 // A null name is sent as an empty string, which matches no table, so the result is
                 // false.
-                tabNameParam.Value = (object)tabName ?? string.Empty;
+                tabNameParam.Value = tabName ?? string.Empty;
                 sqliteCommand.Parameters.Add(tabNameParam);
 
                 using DbDataReader sqliteDatareader = sqliteCommand.ExecuteReader();

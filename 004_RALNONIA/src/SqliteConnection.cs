@@ -37,7 +37,7 @@ namespace RALNONIA
 						// Database lives under LocalApplicationData in a fixed GUID folder; the
 						// folder is created on first access and the path is cached for the
 						// process.
-						var appDataDirectory = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), new Guid("3C2CD56B-4E34-4219-B967-773BC956C93C").ToString("B").ToUpper(), "DataFile");
+						var appDataDirectory = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), PT_Installer_StorageLocation.AssemblyGuidOfDatabaseService, "DataFile");
 						if (!System.IO.Directory.Exists(appDataDirectory))
 							System.IO.Directory.CreateDirectory(appDataDirectory);
 						_defaultFullpathDatabase = System.IO.Path.Combine(appDataDirectory, @"Idgard.sqlite");
@@ -154,7 +154,7 @@ namespace RALNONIA
 					{
 						setting = context.Settings.Create();
 						context.Settings.Add(setting);
-						context.Entry((object)setting).State = EntityState.Added;
+						context.Entry(setting).State = EntityState.Added;
 						context.SaveChanges();
 					}
 					return setting;
@@ -164,11 +164,9 @@ namespace RALNONIA
 			{
 				using (var context = SqliteConnection.DbContextFactory())
 				{
-					var setting = value;
-
 					// The detached value is attached as Modified, so every column is written back,
 					// not only changed ones.
-					context.Entry((object)setting).State = EntityState.Modified;
+					context.Entry(value).State = EntityState.Modified;
 					context.SaveChanges();
 				}
 			}
@@ -188,7 +186,7 @@ namespace RALNONIA
 						proxy = context.ProxySettings.Create();
 						proxy.created = now;
 						proxy.updated = now;
-						context.Entry((object)proxy).State = EntityState.Added;
+						context.Entry(proxy).State = EntityState.Added;
 						context.ProxySettings.Add(proxy);
 						context.SaveChanges();
 					}
@@ -199,11 +197,10 @@ namespace RALNONIA
 			{
 				using (var context = SqliteConnection.DbContextFactory())
 				{
-					var proxy = value;
 					// updated is refreshed on every save; created is written back unchanged from
 					// the passed object.
-					proxy.updated = DateTime.Now;
-					context.Entry((object)proxy).State = EntityState.Modified;
+					value.updated = DateTime.Now;
+					context.Entry(value).State = EntityState.Modified;
 					context.SaveChanges();
 				}
 			}
@@ -212,29 +209,25 @@ namespace RALNONIA
 		[System.Obsolete("Avoid using the ctor of a db object!")]
 		public static Box_Mapping CreateFactory_Box_Mapping()
 		{
-			var result = new Box_Mapping();
-			return result;
+			return new Box_Mapping();
 		}
 
 		[System.Obsolete("Avoid using the ctor of a db object!")]
 		public static Box_Info CreateFactory_Box_Info()
 		{
-			var result = new Box_Info();
-			return result;
+			return new Box_Info();
 		}
 
 		[System.Obsolete("Avoid using the ctor of a db object!")]
 		public static Syncing_Info CreateFactory_Syncing_Info()
 		{
-			var result = new Syncing_Info();
-			return result;
+			return new Syncing_Info();
 		}
 
 		[System.Obsolete("Avoid using the ctor of a db object!")]
 		public static UnSynced_Object CreateFactory_UnSynced_Object()
 		{
-			var result = new UnSynced_Object();
-			return result;
+			return new UnSynced_Object();
 		}
 
 		internal static string GetTableNameOf<T>()
@@ -288,7 +281,7 @@ namespace RALNONIA
 			using (var context = DbContextFactory())
 			{
 				var query = context.SyncingList.Where(x => x.dirpath.ToLower() == fullpath.ToLower());
-				return (query.Count() >= 1) ? true : false;
+				return query.Count() >= 1;
 			}
 		}
 		public static bool IsFileBlocked(string fullpath)
@@ -462,11 +455,11 @@ namespace RALNONIA
 				if (item == null)
 				{
 					item = context.UI_Settings.Create();
-					context.Entry((object)item).State = EntityState.Added;
+					context.Entry(item).State = EntityState.Added;
 				}
 				else
 				{
-					context.Entry((object)item).State = EntityState.Modified;
+					context.Entry(item).State = EntityState.Modified;
 				}
 
 				item.Key = key;
@@ -484,7 +477,7 @@ namespace RALNONIA
 					// The assembly-qualified name lets Type.GetType on read find types of any
 					// assembly; the resolver there drops a version that no longer matches.
 					item.NET_Type = type.AssemblyQualifiedName;
-					item.Value = JsonSerializer.Serialize((object)value, type, options);
+					item.Value = JsonSerializer.Serialize(value, type, options);
 				}
 
 				context.SaveChanges();
@@ -520,11 +513,10 @@ namespace RALNONIA
 		{
 			using (var context = SqliteConnection.DbContextFactory())
 			{
-				var value = context.BoxMappings
+				return context.BoxMappings
 					.Where(x =>
 					x.rid.ToLower() == rid_username.ToLower()
 					).SingleOrDefault(x => x.bid == boxId);
-				return value;
 			}
 		}
 
@@ -814,11 +806,11 @@ namespace RALNONIA
 				if (user == null)
 				{
 					user = context.Users.Create();
-					context.Entry((object)user).State = EntityState.Added;
+					context.Entry(user).State = EntityState.Added;
 				}
 				else
 				{
-					context.Entry((object)user).State = EntityState.Modified;
+					context.Entry(user).State = EntityState.Modified;
 				}
 
 				user.rid = rid;
@@ -849,11 +841,11 @@ namespace RALNONIA
 				if (user == null)
 				{
 					user = context.Users.Create();
-					context.Entry((object)user).State = EntityState.Added;
+					context.Entry(user).State = EntityState.Added;
 				}
 				else
 				{
-					context.Entry((object)user).State = EntityState.Modified;
+					context.Entry(user).State = EntityState.Modified;
 				}
 
 				user.rid = rid;

@@ -28,12 +28,11 @@ namespace RALNONIA.Converter
                         // Adding a zero offset marks the text as UTC; ParseExact then returns a
                         // local-time DateTime, e.g. "2020-01-01 12:00:00.000" gives 13:00 local at
                         // UTC+1.
-                        DateTime dtVal = DateTime.ParseExact(strVal + " UTC +0000", strConv, System.Globalization.CultureInfo.InvariantCulture);
-                        return dtVal;
+                        return DateTime.ParseExact(strVal + " UTC +0000", strConv, System.Globalization.CultureInfo.InvariantCulture);
                     }
                     catch (FormatException ex)
                     {
-                        throw new FormatException("Not able to convert " + (string)value + " to UTC DateTime", ex);
+                        throw new FormatException("Not able to convert " + value + " to UTC DateTime", ex);
                     }
                 }
             }

@@ -30,8 +30,7 @@ namespace RALNONIA.Converter
                     try
                     {
                         // Case is ignored, so "create" and "CREATE" both give Create.
-                        object tmp = Enum.Parse(typeof(DatabaseMode), str, true);
-                        return tmp;
+                        return Enum.Parse(typeof(DatabaseMode), str, true);
                     }
                     catch (ArgumentException)
                     {
@@ -40,7 +39,7 @@ namespace RALNONIA.Converter
                     }
                     catch (FormatException ex)
                     {
-                        throw new FormatException("Not able to convert " + (string)value + " to DatabaseMode", ex);
+                        throw new FormatException("Not able to convert " + value + " to DatabaseMode", ex);
                     }
                 }
             }
