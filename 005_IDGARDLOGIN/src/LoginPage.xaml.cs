@@ -296,7 +296,7 @@ namespace IDGARDLOGIN
                     {
                         // An exception here is only logged. In that case _loginresult stays null
                         // and no earlier result is acted on again.
-                        _loginresult = loginservice.Login(_username, _password, Platform.WindowsDesktop, version, GenerateClientToken(), verifyToken ?? null);
+                        _loginresult = loginservice.Login(_username, _password, Platform.WindowsDesktop, version, GenerateClientToken(), verifyToken);
                         DrabevexService.ClientSecret = loginservice.GetUserSecret();
 
                     }
@@ -319,9 +319,9 @@ namespace IDGARDLOGIN
                                 // Window_Loaded reads rid to prefill and lock the username, and
                                 // switching user reads "User" to remove stored credentials.
                                 SqliteConnection.Set_UI_Settings<string>("User", txtUsername.Text);
-                                SqliteConnection.App_Settings db = SqliteConnection.AppSetting;
-                                db.rid = txtUsername.Text;
-                                SqliteConnection.AppSetting = db;
+                                SqliteConnection.App_Settings appSettings = SqliteConnection.AppSetting;
+                                appSettings.rid = txtUsername.Text;
+                                SqliteConnection.AppSetting = appSettings;
                                 LoggerIdgardLogin.Log("Login information saved to database");
 
                                 // This must run before the checks below, because they read
@@ -409,8 +409,7 @@ namespace IDGARDLOGIN
 
                     LoggerIdgardLogin.Log("User session created");
 
-                    var boxService = DrabevexServiceFactory.GetBoxService(Usersession, ConfigManager.DrabeVexDomain);
-                    DrabevexService.boxService = boxService;
+                    DrabevexService.boxService = DrabevexServiceFactory.GetBoxService(Usersession, ConfigManager.DrabeVexDomain);
                     var userType = loginservice.GetUserType();
                     DrabevexService.userType = userType;
                     DrabevexService.MaxFileSize = loginservice.GetMaxFileSize();
@@ -833,17 +832,17 @@ namespace IDGARDLOGIN
 
             try
             {
-                SqliteConnection.App_Settings db = SqliteConnection.AppSetting;
-                db.rid = string.Empty;
-                db.default_view = "Items";
-                db.show_owner = true;
-                db.caching = true;
-                db.delete_data = false;
-                db.offline_mode = false;
-                db.wifi_sync = true;
-                db.background_sync = true;
-                db.user_mode = 2;
-                SqliteConnection.AppSetting = db;
+                SqliteConnection.App_Settings appSettings = SqliteConnection.AppSetting;
+                appSettings.rid = string.Empty;
+                appSettings.default_view = "Items";
+                appSettings.show_owner = true;
+                appSettings.caching = true;
+                appSettings.delete_data = false;
+                appSettings.offline_mode = false;
+                appSettings.wifi_sync = true;
+                appSettings.background_sync = true;
+                appSettings.user_mode = 2;
+                SqliteConnection.AppSetting = appSettings;
                 LoggerIdgardLogin.Log("Save default properties to database");
 
             }
@@ -891,18 +890,18 @@ namespace IDGARDLOGIN
             {
                 // Looks up the stored credentials under the "User" setting. The typed password is
                 // compared with an exact, case-sensitive Equals.
-                var credentails = PasswordCredentails.GetCredentials(SqliteConnection.Get_UI_Settings<string>("User"));
+                var credentials = PasswordCredentails.GetCredentials(SqliteConnection.Get_UI_Settings<string>("User"));
 
                 if (string.IsNullOrEmpty(pbOfflinePassword.Password))
                 {
                     lblOfflineError.Visibility = Visibility.Visible;
                     lblOfflineError.Text = _resourceManager.GetString("FieldEmptyValidation");
                 }
-                else if (credentails.Password.Equals(pbOfflinePassword.Password))
+                else if (credentials.Password.Equals(pbOfflinePassword.Password))
                 {
                     // The offline session carries only the username, and the isOffline flag marks
                     // it for the rest of the app.
-                    Usersession = new UserSession { Username = credentails.Username };
+                    Usersession = new UserSession { Username = credentials.Username };
                     DrabevexService.userSession = Usersession;
                     LoginProcess.isOffline = true;
                     Hide();

@@ -94,7 +94,7 @@ namespace IDGARDLOGIN.Core.Configuration
             // it see the change.
             ProxySettings.Instance.IsProxyAttached = IsProxyAttached;
             ProxySettings.Instance.ProxyAddress = ProxyAddress;
-            ProxySettings.Instance.ProxyPort = Convert.ToInt32(ProxyPort);
+            ProxySettings.Instance.ProxyPort = ProxyPort;
             ProxySettings.Instance.IsProxyPasswordRequired = IsProxyPasswordRequired;
             ProxySettings.Instance.ProxyUsername = ProxyUsername;
             ProxySettings.Instance.ProxyPassword = ProxyPassword;
