@@ -122,9 +122,8 @@ namespace TortaRex
 
         private T GetJsonResponse<T>(string url, string reqBody, string httpMethod = "Post")
         {
-            System.Threading.Tasks.Task<System.Net.Http.HttpResponseMessage> response = null;
             // "\r\n" is added to every body, so an empty body is sent as just CRLF.
-            response = httpHandler.DoPostRequest(url, reqBody + "\r\n", userSession, httpMethod);
+            System.Threading.Tasks.Task<System.Net.Http.HttpResponseMessage> response = httpHandler.DoPostRequest(url, reqBody + "\r\n", userSession, httpMethod);
             // DoPostRequest catches its own errors and yields null, so a failed or non-2xx request
             // ends at the final throw.
             if (response != null && response.Result != null)

@@ -84,8 +84,7 @@ namespace TortaRex
                         }
                         else
                         {
-                            var systemProxy = WebRequest.GetSystemWebProxy();
-                            handler.Proxy = systemProxy;
+                            handler.Proxy = WebRequest.GetSystemWebProxy();
                         }
                     }
 
@@ -155,8 +154,7 @@ namespace TortaRex
                     }
                     else
                     {
-                        var systemProxy = WebRequest.GetSystemWebProxy();
-                        handler.Proxy = systemProxy;
+                        handler.Proxy = WebRequest.GetSystemWebProxy();
                     }
                 }
 
@@ -180,11 +178,11 @@ namespace TortaRex
                                 // empty ones included, is raised.
                                 if (!text.Contains("NEGOTIATED"))
                                 {
-                                    NotificationEventArgs handler1 = new NotificationEventArgs(text);
+                                    NotificationEventArgs notification = new NotificationEventArgs(text);
                                    
                                     if (NotificationOccured != null)
                                     {
-                                        NotificationOccured(null, handler1);
+                                        NotificationOccured(null, notification);
                                     }
                                 }
                             }
