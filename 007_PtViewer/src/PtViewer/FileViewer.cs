@@ -68,9 +68,9 @@ namespace PtViewer
                 }
                
                 // The window is hidden so only the opened program stays visible while we wait.
-                var mw = Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
-                if (mw != null)
-                    mw.Hide();
+                var mainWindow = Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
+                if (mainWindow != null)
+                    mainWindow.Hide();
 
                 await Task.Run(() =>
                 {

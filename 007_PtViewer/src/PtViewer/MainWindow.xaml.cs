@@ -12,20 +12,20 @@ namespace PtViewer
         {
             InitializeComponent();
 
-            PictureBoxLoading.Image = TalreRa.Properties.Resources._35;
+            PictureBoxLoading.Image = TalreRa.Properties.Resources.Loading;
         }
 
         public MainWindow()
         {
             InitializeComponent();
-            PictureBoxLoading.Image = TalreRa.Properties.Resources._35;
+            PictureBoxLoading.Image = TalreRa.Properties.Resources.Loading;
         }
         /// <summary>
         /// Shows the loading picture and waits five seconds without blocking the window.
         /// </summary>
         public async void Wait()
         {
-            PictureBoxLoading.Image = TalreRa.Properties.Resources._35;
+            PictureBoxLoading.Image = TalreRa.Properties.Resources.Loading;
             await System.Threading.Tasks.Task.Delay(5000);
         }
 

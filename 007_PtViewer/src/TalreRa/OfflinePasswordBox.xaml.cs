@@ -94,7 +94,7 @@ namespace TalreRa
             }
         }
 
-        private void Window_Closed_1(object sender, EventArgs e)
+        private void Window_Closed(object sender, EventArgs e)
         {
             // Closing this dialog at any time ends the whole application.
             Environment.Exit(0);

@@ -265,7 +265,7 @@ namespace SELVAVO.Core
                     rng.GetBytes(buffer);
                     // Maps a random 32-bit value into [0, 1); dividing by MaxValue + 1 keeps the
                     // index below chars.Length, e.g. uint.MaxValue gives index 61.
-                    double randNum = BitConverter.ToUInt32(buffer, 0) / ((double)uint.MaxValue + 1.0);
+                    double randNum = BitConverter.ToUInt32(buffer, 0) / (uint.MaxValue + 1.0);
                     Token += chars[Convert.ToInt32(Math.Floor(randNum * chars.Length))].ToString();
                 }
             }
@@ -283,7 +283,7 @@ namespace SELVAVO.Core
             {
                 // Settings files live under LocalApplicationData in a fixed GUID folder named
                 // "Bin".
-                var jsonFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "{3C2CD56B-4E34-4219-B967-773BC956C93C}", "Bin");
+                var jsonFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), PT_Installer_StorageLocation.AssemblyGuidOfDatabaseService, "Bin");
 
                 if (File.Exists(jsonFile + @"\" + filename))
                 {
@@ -363,7 +363,7 @@ namespace SELVAVO.Core
         {
             try
             {
-                var EncryptionKey = "";
+                var rid = "";
 
                 if (RALNONIA.SqliteConnection.AppSetting is null ||
                    (RALNONIA.SqliteConnection.AppSetting.rid is null && !isOffline &&
@@ -379,12 +379,12 @@ namespace SELVAVO.Core
                 }
                 else
                 {
-                    EncryptionKey = RALNONIA.SqliteConnection.AppSetting.rid;
+                    rid = RALNONIA.SqliteConnection.AppSetting.rid;
                 }
 
-                var machineName = Environment.UserName;
+                var userName = Environment.UserName;
 
-                return EncryptionKey + machineName + PtViewer.App.SecretStore;
+                return rid + userName + PtViewer.App.SecretStore;
             }
             catch (UnauthorizedAccessException UnAuthorizedEx)
             {
