@@ -114,7 +114,7 @@ namespace AfterInstalltionProcess
             // The association points the file type at the viewer executable and the icon, both
             // taken from the same install folder, so the two must ship side by side.
             PT_Installer_TalreRa.AssociatePt(Path.Combine(installedLocation, "TalreRa.exe"),
-                Path.Combine(installedLocation, "AppIcon.ico"), ".idgard");
+                Path.Combine(installedLocation, "AppIcon.ico"), PT_Installer_TalreRa.TalreRaExtenstion);
         }
 
         /// <summary>
@@ -148,7 +148,6 @@ namespace AfterInstalltionProcess
             try
             {
                 Utilities.Log("Check 102 uninstalled or not");
-                string strPCName = string.Empty;
                 RegistryKey registerkey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\IDGARD");
                 if (registerkey != null)
                 {
@@ -181,7 +180,7 @@ namespace AfterInstalltionProcess
             {
                 Utilities.Log("Read value from installer property");
 
-                RegistryKey registerkey = Utilities.GetKey().OpenSubKey(@"SOFTWARE\LORRATO\SecureBoxSync");
+                RegistryKey registerkey = Utilities.GetKey().OpenSubKey(PT_Installer_WinRegistry.MSIRegistryPath);
 
                 if (registerkey != null)
                 {
@@ -214,9 +213,7 @@ namespace AfterInstalltionProcess
                         }
                         Utilities.Log("iDGARD mapped location : " + PT_Installer_Constants.SelvaVoLocation);
 
-                        string strRegValue = string.Empty;
-
-                        strRegValue = registerkey.GetValue("MultiUser").ToString();
+                        string strRegValue = registerkey.GetValue("MultiUser").ToString();
                         // Any non-empty value counts as true, so "0" or "false" in this registry
                         // value still turns multi-user on.
                         if (string.IsNullOrEmpty(strRegValue))
@@ -356,15 +353,15 @@ namespace AfterInstalltionProcess
 
             await Task.Run(() =>
             {
-                string sourceFile = Path.Combine(PT_Installer_StorageLocation.GetDataFilePath(), "Idgard.sqlite");
+                string targetFile = Path.Combine(PT_Installer_StorageLocation.GetDataFilePath(), "Idgard.sqlite");
                 // The copy only happens when the user file is missing, so an existing user
                 // database is never overwritten.
-                if (!File.Exists(sourceFile))
+                if (!File.Exists(targetFile))
                 {
-                    var ralnoNiaSourceFile = Path.Combine(PT_Installer_Helper.GetInstalledLocationWithFallback(
+                    var databaseSourceFile = Path.Combine(PT_Installer_Helper.GetInstalledLocationWithFallback(
                         msg => Utilities.Log(msg)), "DataFile", "Idgard.sqlite");
 
-                    File.Copy(ralnoNiaSourceFile, sourceFile);
+                    File.Copy(databaseSourceFile, targetFile);
 
                     Utilities.Log("Database was copied from install-folder to user-folder");
                 }
@@ -383,14 +380,14 @@ namespace AfterInstalltionProcess
 
             await Task.Run(() =>
             {
-                string sourceFile = Path.Combine(PT_Installer_StorageLocation.GetDataFilePath(), "Config.ini");
+                string targetFile = Path.Combine(PT_Installer_StorageLocation.GetDataFilePath(), "Config.ini");
                 // As with the database, an existing user Config.ini is kept as it is.
-                if (!File.Exists(sourceFile))
+                if (!File.Exists(targetFile))
                 {
                     var configIniSourceFile = Path.Combine(PT_Installer_Helper.GetInstalledLocationWithFallback(
                         msg => Utilities.Log(msg)), "DataFile", "Config.ini");
 
-                    File.Copy(configIniSourceFile, sourceFile);
+                    File.Copy(configIniSourceFile, targetFile);
 
                     Utilities.Log("INI-file was copied from install-folder to user-folder");
                 }
@@ -567,7 +564,6 @@ namespace AfterInstalltionProcess
             try
             {
                 Utilities.Log("Check for old version installed process started");
-                string strPCName = string.Empty;
                 RegistryKey registerkey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\IDGARD");
                 if (registerkey != null)
                 {
@@ -634,7 +630,7 @@ namespace AfterInstalltionProcess
                 lstVersionPath.Add("5.2.0.68", 14);
                 lstVersionPath.Add("5.2.0.118", 15);
 
-                RegistryKey registerkey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"SOFTWARE\LORRATO\SecureBoxSync");
+                RegistryKey registerkey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(PT_Installer_WinRegistry.MSIRegistryPath);
                 if (registerkey != null && registerkey.GetValue("OldVersion") != null)
                 {
                     Utilities.Log("Current user key : " + registerkey.ToString());
@@ -694,8 +690,7 @@ namespace AfterInstalltionProcess
                                             // Patch scripts are read from resources named "Patch"
                                             // plus the index, for example Patch4.
                                             string getPatch = Resource.ResourceManager.GetString("Patch" + i.ToString());
-                                            string strConnectionString = pathOfdb;
-                                            using (SQLiteConnection sqlcon = new SQLiteConnection("data source=" + strConnectionString))
+                                            using (SQLiteConnection sqlcon = new SQLiteConnection("data source=" + pathOfdb))
                                             {
                                                 using (SQLiteCommand sqlcmd = new SQLiteCommand(sqlcon))
                                                 {

@@ -66,8 +66,6 @@ namespace PT_Installer_Shared
             // on a 64-bit OS so the overlay is registered for the 64-bit explorer.
             var dotNetFrameworkDir = Path.Combine(winDir, "Microsoft.NET",
                 Environment.Is64BitOperatingSystem ? "Framework64" : "Framework", "v4.0.30319");
-            var sysexe = new Process();
-
             var start = new ProcessStartInfo
             {
                 WindowStyle = ProcessWindowStyle.Hidden,
@@ -86,8 +84,6 @@ namespace PT_Installer_Shared
 
             //관리자 권한으로 실행
             start.Verb = "runas";
-
-            sysexe.StartInfo = start;
 
             using (var proc = Process.Start(start))
             {
@@ -133,13 +129,13 @@ namespace PT_Installer_Shared
                         foreach (var view in PT_Installer_WinRegistry.GetRegistryViews())
                         {
                             using (var localKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
-                            using (var openSubKey =
+                            using (var shellIconOverlayIdentifiers =
                                    localKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\ShellIconOverlayIdentifiers",
                                        true))
                             {
                                 // A view without the ShellIconOverlayIdentifiers key has nothing
                                 // to remove, so it is skipped.
-                                if (openSubKey == null)
+                                if (shellIconOverlayIdentifiers == null)
                                 {
                                     continue;
                                 }
@@ -158,23 +154,23 @@ namespace PT_Installer_Shared
                                         // The false argument makes a missing subkey a no-op, so
                                         // most of the 15 × 4 × 5 = 300 attempts per view do
                                         // nothing.
-                                        openSubKey.DeleteSubKeyTree(fullOverlayIdentifierName, false);
+                                        shellIconOverlayIdentifiers.DeleteSubKeyTree(fullOverlayIdentifierName, false);
 
                                         fullOverlayIdentifierName =
                                             string.Format("{0}{1}", space, "\"02" + overlayIdentifierName + "Syncing");
-                                        openSubKey.DeleteSubKeyTree(fullOverlayIdentifierName, false);
+                                        shellIconOverlayIdentifiers.DeleteSubKeyTree(fullOverlayIdentifierName, false);
 
                                         fullOverlayIdentifierName = string.Format("{0}{1}", space,
                                             "\"03" + overlayIdentifierName + "NotOwnerLocked");
-                                        openSubKey.DeleteSubKeyTree(fullOverlayIdentifierName, false);
+                                        shellIconOverlayIdentifiers.DeleteSubKeyTree(fullOverlayIdentifierName, false);
 
                                         fullOverlayIdentifierName = string.Format("{0}{1}", space,
                                             "\"04" + overlayIdentifierName + "OwnerLocked");
-                                        openSubKey.DeleteSubKeyTree(fullOverlayIdentifierName, false);
+                                        shellIconOverlayIdentifiers.DeleteSubKeyTree(fullOverlayIdentifierName, false);
 
                                         fullOverlayIdentifierName = string.Format("{0}{1}", space,
                                             "\"05" + overlayIdentifierName + "OwnerSynced");
-                                        openSubKey.DeleteSubKeyTree(fullOverlayIdentifierName, false);
+                                        shellIconOverlayIdentifiers.DeleteSubKeyTree(fullOverlayIdentifierName, false);
                                     }
                                 }
                             }

@@ -98,14 +98,14 @@ namespace PT_Installer_Shared
                 foreach (var view in registryViews)
                 {
                     using (var baseKey = RegistryKey.OpenBaseKey(registryHive, view))
-                    using (var regKeyForWrite = baseKey.OpenSubKey(msiRegistryPath))
+                    using (var regKeyForRead = baseKey.OpenSubKey(msiRegistryPath))
                     {
-                        if (regKeyForWrite != null)
+                        if (regKeyForRead != null)
                         {
-                            var regValue = regKeyForWrite.GetValue(key);
+                            var regValue = regKeyForRead.GetValue(key);
                             if (regValue != null)
                             {
-                                result = new MsiInstallerRegKey(regKeyForWrite.Name, regKeyForWrite.View, regValue);
+                                result = new MsiInstallerRegKey(regKeyForRead.Name, regKeyForRead.View, regValue);
                             }
                         }
                     }
@@ -125,14 +125,14 @@ namespace PT_Installer_Shared
             // Fallback through the default Registry roots, used only when no view yielded a value.
             if (result == null)
             {
-                using (var regKeyForWrite = Registry.CurrentUser.OpenSubKey(msiRegistryPath))
+                using (var regKeyForRead = Registry.CurrentUser.OpenSubKey(msiRegistryPath))
                 {
-                    if (regKeyForWrite != null)
+                    if (regKeyForRead != null)
                     {
-                        var regValue = regKeyForWrite.GetValue(key);
+                        var regValue = regKeyForRead.GetValue(key);
                         if (regValue != null)
                         {
-                            result = new MsiInstallerRegKey(regKeyForWrite.Name, regKeyForWrite.View, regValue);
+                            result = new MsiInstallerRegKey(regKeyForRead.Name, regKeyForRead.View, regValue);
                         }
                     }
                 }
@@ -140,14 +140,14 @@ namespace PT_Installer_Shared
 
             if (result == null)
             {
-                using (var regKeyForWrite = Registry.LocalMachine.OpenSubKey(msiRegistryPath))
+                using (var regKeyForRead = Registry.LocalMachine.OpenSubKey(msiRegistryPath))
                 {
-                    if (regKeyForWrite != null)
+                    if (regKeyForRead != null)
                     {
-                        var regValue = regKeyForWrite.GetValue(key);
+                        var regValue = regKeyForRead.GetValue(key);
                         if (regValue != null)
                         {
-                            result = new MsiInstallerRegKey(regKeyForWrite.Name, regKeyForWrite.View, regValue);
+                            result = new MsiInstallerRegKey(regKeyForRead.Name, regKeyForRead.View, regValue);
                         }
                     }
                 }

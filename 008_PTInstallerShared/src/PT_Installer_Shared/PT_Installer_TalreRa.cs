@@ -23,7 +23,7 @@ namespace PT_Installer_Shared
             var success = CreateFileAssociation("\"" + AssemblyPath + "\"" + " \"%1\"", iconPath, extension, TalreRaKey, TalreRaDescription);
 
             // Write to MSI registry
-            PT_Installer_WinRegistry.SetMSIRegistry("MsiFeatureTalreRa", "1");
+            PT_Installer_WinRegistry.SetMSIRegistry(PT_Installer_WinRegistry.regKeyMsiFeatureTalreRa, "1");
 
             // A return of -1 on failure, or 0 when every view was skipped, both count as false.
             return success > 0;
@@ -44,7 +44,7 @@ namespace PT_Installer_Shared
             }
 
             // Write to MSI registry
-            PT_Installer_WinRegistry.SetMSIRegistry("MsiFeatureTalreRa", "0");
+            PT_Installer_WinRegistry.SetMSIRegistry(PT_Installer_WinRegistry.regKeyMsiFeatureTalreRa, "0");
         }
 
         private static int CreateFileAssociation(string path, string iconPath, string extension = TalreRaExtenstion, string key = TalreRaKey, string description = TalreRaDescription)
@@ -63,10 +63,10 @@ namespace PT_Installer_Shared
                     // The extension's default value points to the ProgID. The ProgID holds the
                     // open command and the icon.
                     root.CreateSubKey(extension, true).SetValue("", key);
-                    var extKey = root.CreateSubKey(key);
-                    extKey.SetValue("", description);
-                    extKey.CreateSubKey("shell").CreateSubKey("open").CreateSubKey("command").SetValue("", path);
-                    extKey.CreateSubKey("DefaultIcon").SetValue("", iconPath);
+                    var progIdKey = root.CreateSubKey(key);
+                    progIdKey.SetValue("", description);
+                    progIdKey.CreateSubKey("shell").CreateSubKey("open").CreateSubKey("command").SetValue("", path);
+                    progIdKey.CreateSubKey("DefaultIcon").SetValue("", iconPath);
 
                     successCounter++;
                 }

@@ -23,7 +23,7 @@ namespace AfterInstalltionProcess.Core
             {
                 var datadirectory = PT_Installer_StorageLocation.GetDataFilePath();
                 var userDatabase = Path.Combine(datadirectory, "Idgard.sqlite");
-                ExecuteCommand(userPreference, userDatabase.ToString());
+                ExecuteCommand(userPreference, userDatabase);
             }
             catch
             {
@@ -80,24 +80,24 @@ namespace AfterInstalltionProcess.Core
 
             Utilities.Log("From installation iDGARD path : " + dataDirectory);
 
-            var IniFile = new IniFile(filePath);
-            IniFile.WriteValue("IDGARDGENERALSETTINGS", "DataDirectory", dataDirectory);
-            IniFile.WriteValue("IDGARDGENERALSETTINGS", "SSOEnabled", EnableSSo);
-            IniFile.WriteValue("IDGARDGENERALSETTINGS", "SSO", SSO);
-            IniFile.WriteValue("IDGARDGENERALSETTINGS", "SAML", SAML);
-            IniFile.WriteValue("IDGARDGENERALSETTINGS", "SSOProxyHost", SSOProxyHost);
-            IniFile.WriteValue("IDGARDGENERALSETTINGS", "SAMLUrl", SAMLUrl);
-            IniFile.WriteValue("IDGARDGENERALSETTINGS", "MultipleUser", MultipleUser);
-            IniFile.WriteValue("IDGARDGENERALSETTINGS", "CheckCertificate", CheckCertificate);
+            var iniFile = new IniFile(filePath);
+            iniFile.WriteValue("IDGARDGENERALSETTINGS", "DataDirectory", dataDirectory);
+            iniFile.WriteValue("IDGARDGENERALSETTINGS", "SSOEnabled", EnableSSo);
+            iniFile.WriteValue("IDGARDGENERALSETTINGS", "SSO", SSO);
+            iniFile.WriteValue("IDGARDGENERALSETTINGS", "SAML", SAML);
+            iniFile.WriteValue("IDGARDGENERALSETTINGS", "SSOProxyHost", SSOProxyHost);
+            iniFile.WriteValue("IDGARDGENERALSETTINGS", "SAMLUrl", SAMLUrl);
+            iniFile.WriteValue("IDGARDGENERALSETTINGS", "MultipleUser", MultipleUser);
+            iniFile.WriteValue("IDGARDGENERALSETTINGS", "CheckCertificate", CheckCertificate);
             
             
             if (dataDirectory.Equals(currentUserPath, StringComparison.OrdinalIgnoreCase))
             {
-                IniFile.WriteValue("IDGARDGENERALSETTINGS", "CustomPath", "false");
+                iniFile.WriteValue("IDGARDGENERALSETTINGS", "CustomPath", "false");
             }
             else
             {
-                IniFile.WriteValue("IDGARDGENERALSETTINGS", "CustomPath", "true");
+                iniFile.WriteValue("IDGARDGENERALSETTINGS", "CustomPath", "true");
             }
             
             // The SYSTEM profile folder also counts as a default location, so this check can turn
@@ -107,7 +107,7 @@ namespace AfterInstalltionProcess.Core
             Utilities.Log("System path : " + systemPath);
             if (dataDirectory.Equals(systemPath, StringComparison.OrdinalIgnoreCase))
             {
-                IniFile.WriteValue("IDGARDGENERALSETTINGS", "CustomPath", "false");
+                iniFile.WriteValue("IDGARDGENERALSETTINGS", "CustomPath", "false");
             }
         }
 
@@ -119,7 +119,7 @@ namespace AfterInstalltionProcess.Core
         {
             try
             {
-                using var key = Utilities.GetKey().OpenSubKey(@"SOFTWARE\LORRATO\SecureBoxSync");
+                using var key = Utilities.GetKey().OpenSubKey(PT_Installer_WinRegistry.MSIRegistryPath);
                 // Without the product's registry version value there is nothing to patch.
                 if (key == null || key.GetValue("Version") == null)
                     return;

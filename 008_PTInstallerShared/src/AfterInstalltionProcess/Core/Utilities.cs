@@ -27,10 +27,10 @@ namespace AfterInstalltionProcess.Core
             var installedLocation = PT_Installer_WinRegistry.GetInstalledLocationFromRegistry();
             if (installedLocation != null)
             {
-                var currentuserPath = Path.Combine(installedLocation.ToString(), "DataFile");
+                var dataFilePath = Path.Combine(installedLocation, "DataFile");
                 if (File.Exists(Path.Combine(Path.GetTempPath(), "Config.ini")))
                 {
-                    File.Copy(Path.Combine(Path.GetTempPath(), "Config.ini"), Path.Combine(currentuserPath, "Config.ini"), true);
+                    File.Copy(Path.Combine(Path.GetTempPath(), "Config.ini"), Path.Combine(dataFilePath, "Config.ini"), true);
                     File.Delete(Path.Combine(Path.GetTempPath(), "Config.ini"));
                 }
             }
@@ -85,24 +85,24 @@ namespace AfterInstalltionProcess.Core
                 {
                     // Fails into the outer catch if the registry key or InstallLocation value is
                     // missing.
-                    using var productKey = GetKey().OpenSubKey(@"SOFTWARE\LORRATO\SecureBoxSync");
+                    using var productKey = GetKey().OpenSubKey(PT_Installer_WinRegistry.MSIRegistryPath);
                     var filePath = Path.Combine(productKey.GetValue("InstallLocation").ToString(), "DataFile\\Config.ini");
-                    var IniFile = new IniFile(filePath);
+                    var iniFile = new IniFile(filePath);
                     // A missing or empty value counts as false; an unreadable one makes
                     // Convert.ToBoolean throw, which ends all later steps.
-                    var ssoValue = IniFile.ReadValue("IDGARDGENERALSETTINGS", "SSO");
+                    var ssoValue = iniFile.ReadValue("IDGARDGENERALSETTINGS", "SSO");
                     var sso = !string.IsNullOrEmpty(ssoValue) && Convert.ToBoolean(ssoValue);
                     if (sso)
                     {
-                        IniFile.WriteValue("IDGARDGENERALSETTINGS", "SSOEnabled", sso.ToString());
-                        IniFile.WriteValue("IDGARDGENERALSETTINGS", "SAML", "false");
-                        IniFile.WriteValue("IDGARDGENERALSETTINGS", "SAMLUrl", "");
+                        iniFile.WriteValue("IDGARDGENERALSETTINGS", "SSOEnabled", sso.ToString());
+                        iniFile.WriteValue("IDGARDGENERALSETTINGS", "SAML", "false");
+                        iniFile.WriteValue("IDGARDGENERALSETTINGS", "SAMLUrl", "");
                     }
                     else
                     {
-                        IniFile.WriteValue("IDGARDGENERALSETTINGS", "SSOEnabled", sso.ToString());
-                        IniFile.WriteValue("IDGARDGENERALSETTINGS", "SAML", "false");
-                        IniFile.WriteValue("IDGARDGENERALSETTINGS", "SAMLUrl", "");
+                        iniFile.WriteValue("IDGARDGENERALSETTINGS", "SSOEnabled", sso.ToString());
+                        iniFile.WriteValue("IDGARDGENERALSETTINGS", "SAML", "false");
+                        iniFile.WriteValue("IDGARDGENERALSETTINGS", "SAMLUrl", "");
                     }
                 }
 
