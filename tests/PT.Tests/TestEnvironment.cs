@@ -79,7 +79,7 @@ namespace PT.Tests
             {
                 File.WriteAllText(Path.Combine(install, dll + ".dll"), string.Empty);
             }
-            File.Copy(Path.Combine(RepoRoot, "008_PTInstallerShared", "src", "AfterInstalltionProcess", "DataFile", "Config.ini"),
+            File.Copy(Path.Combine(RepoRoot, "AfterInstalltionProcess", "DataFile", "Config.ini"),
                 Path.Combine(install, "DataFile", "Config.ini"));
             MakeDatabase(Path.Combine(install, "DataFile", "Idgard.sqlite"), UserSettingsTables);
             if (registerIt)
