@@ -480,9 +480,9 @@ User_Info	nickname	TEXT	0		0",
         internal static DatabaseMigratorData Get_1000()
         {
             // DB_Schema's ID is an INTEGER primary key, so an insert that leaves ID out gets the
-            // next free number and the table keeps one row per version. Both timestamps are filled in by
-            // SQLite when a row is inserted, one in UTC and one in local time, with millisecond
-            // precision.
+            // next free number and the table keeps one row per version. Both timestamps are filled
+            // in by SQLite when a row is inserted, one in UTC and one in local time, with
+            // millisecond precision.
             return new DatabaseMigratorData("1000", null,
                 new List<string>()
                 {
